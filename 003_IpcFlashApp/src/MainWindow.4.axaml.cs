@@ -1,0 +1,99 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+
+namespace IpcFlash.App;
+
+public partial class MainWindow : Window
+{
+    /// <summary>
+    /// No binding here names a source, so each resolves against the DataContext that the returned
+    /// panel inherits. That object must offer GroupName, FirstLabel, SecondLabel, IsFirstChecked,
+    /// IsSecondChecked and Support.
+    /// </summary>
+    private Control BuildChoiceField()
+    {
+        var root = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
+
+        // The cast gives null when "FieldHeader" is missing or is not a control template.
+        var header = new ContentControl
+        {
+            Template = this.FindResource("FieldHeader") as IControlTemplate
+        };
+        root.Children.Add(header);
+
+        var options = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 16,
+            Margin = new Thickness(8, 4, 0, 0)
+        };
+        root.Children.Add(options);
+
+        var first = new RadioButton();
+        options.Children.Add(first);
+        // Both buttons bind the same group name, so checking one clears the other.
+        first.Bind(RadioButton.GroupNameProperty, new Binding("GroupName"));
+        first.Bind(ContentControl.ContentProperty, new Binding("FirstLabel"));
+        first.Bind(ToggleButton.IsCheckedProperty, new Binding("IsFirstChecked"));
+
+        var second = new RadioButton();
+        options.Children.Add(second);
+        second.Bind(RadioButton.GroupNameProperty, new Binding("GroupName"));
+        second.Bind(ContentControl.ContentProperty, new Binding("SecondLabel"));
+        second.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSecondChecked"));
+
+        var support = new TextBlock();
+        root.Children.Add(support);
+        support.Classes.Add("support");
+        support.Bind(TextBlock.TextProperty, new Binding("Support"));
+        support.Margin = new Thickness(8, 0, 0, 0);
+
+        return root;
+    }
+
+    private Control BuildNumberField()
+    {
+        var root = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
+
+        var header = new ContentControl
+        {
+            Template = this.FindResource("FieldHeader") as IControlTemplate
+        };
+        root.Children.Add(header);
+
+        var row = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8,
+            Margin = new Thickness(8, 4, 0, 0)
+        };
+        root.Children.Add(row);
+
+        var value = new NumericUpDown();
+        row.Children.Add(value);
+        value.Bind(NumericUpDown.ValueProperty, new Binding("Value"));
+        // The control holds Value between 0 and the bound Maximum.
+        value.Minimum = 0;
+        value.Bind(NumericUpDown.MaximumProperty, new Binding("Maximum"));
+        // This shapes the display only, so a value of 2.5 shows as "3".
+        value.FormatString = "0";
+        value.Width = 160;
+
+        var unit = new TextBlock();
+        row.Children.Add(unit);
+        unit.Bind(TextBlock.TextProperty, new Binding("Unit"));
+        unit.VerticalAlignment = VerticalAlignment.Center;
+
+        var support = new TextBlock();
+        row.Children.Add(support);
+        support.Classes.Add("support");
+        support.Bind(TextBlock.TextProperty, new Binding("Support"));
+        support.VerticalAlignment = VerticalAlignment.Center;
+
+        return root;
+    }
+}
