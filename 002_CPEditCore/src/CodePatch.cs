@@ -87,3 +87,6 @@ public static partial class CodePatch
         return (applied, already);
     }
 }
+
+/// <summary>One patch line: address, expected old bytes, new bytes, the "#" note, and where it came from.</summary>
+public sealed record PatchEntry(uint Address, byte[] Old, byte[] New, string Note, string Source, int Line);

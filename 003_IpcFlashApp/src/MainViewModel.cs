@@ -661,7 +661,7 @@ public partial class MainViewModel : ObservableObject
             _flasher!.EnterProgramming(sbl, rescue);
             if (delta)
             {
-                _flasher.WriteDelta(FlashTarget.Internal, mainImg!, baseline!, 0x5000);
+                _flasher.WriteDelta(FlashTarget.Main, mainImg!, baseline!, 0x5000);
                 // This verifies only the delta-written image. Plain images go through WriteAll
                 // with the Verify flag that Run copied onto the flasher.
                 if (Verify) _flasher.VerifyBlocks(mainImg!);
@@ -763,7 +763,7 @@ public partial class MainViewModel : ObservableObject
         catch (InvalidOperationException e) { Status = e.Message; return; }
         var runs = EepromMap.ChangedRuns(Ee.Orig, Ee.Cur);
         if (runs.Count == 0) { Status = Lang.L("EEPROM: nic nie zmieniono", "EEPROM: nothing changed"); return; }
-        var list = string.Join(", ", runs.Select(r => $"0x{r.addr:X3}+{r.data.Length}"));
+        var list = string.Join(", ", runs.Select(r => $"0x{r.Addr:X3}+{r.Data.Length}"));
         // Commit happens only when Run returns true, so after a failure the changes stay pending.
         if (await Run(Lang.L("Zapis bajtów konfiguracji EEPROM " + list, "Write EEPROM configuration bytes " + list), () =>
         {
