@@ -471,3 +471,163 @@ public sealed class FlagFieldVm : EeFieldVm
         OnPropertyChanged(nameof(BitText));
     }
 }
+
+/// <summary>As-Built byte: only the bits the firmware reads, each with its meaning or readers.</summary>
+public sealed class BitsFieldVm : EeFieldVm
+{
+    public BitsFieldVm(EepromEditor ed, EeField f) : base(ed, f)
+        => ActiveFlags = f.Bits.Keys.Order().Select(b => new BitVm(this, b)).ToList();
+
+    public List<BitVm> ActiveFlags { get; }
+    public byte Value => Ed.Get(Field.Addr);
+    public string Bits => Convert.ToString(Value, 2).PadLeft(8, '0').Insert(4, " ");
+    public string HexByte => $"0x{Value:X2}";
+
+    public void SetBit(int bit, bool on)
+    {
+        Ed.Set(Field.Addr, (byte)(on ? Value | 1 << bit : Value & ~(1 << bit)));
+        Reload();
+    }
+
+    public override void Reload()
+    {
+        OnPropertyChanged(nameof(Bits));
+        OnPropertyChanged(nameof(HexByte));
+        foreach (var b in ActiveFlags) b.Notify();
+    }
+}
+
+public sealed class BitVm : ObservableObject
+{
+    private readonly BitsFieldVm _owner;
+
+    public BitVm(BitsFieldVm owner, int bit) { _owner = owner; Bit = bit; }
+
+    public int Bit { get; }
+    public string Readers => _owner.Field.Bits[Bit];
+    public string Label => $"bit {Bit}: " + (_owner.Field.BitMeaning.TryGetValue(Bit, out var m) ? m : Lang.L("czyta ", "read by ") + Readers);
+    public bool IsSet { get => (_owner.Value >> Bit & 1) != 0; set => _owner.SetBit(Bit, value); }
+    public void Notify() => OnPropertyChanged(nameof(IsSet));
+}
+
+/// <summary>Curve of big-endian (x, y) words; x 0xFFFF ends it.</summary>
+public sealed class CurveFieldVm : EeFieldVm
+{
+    public CurveFieldVm(EepromEditor ed, EeField f) : base(ed, f)
+        => Points = Enumerable.Range(0, f.Len / 4).Select(i => new CurvePointVm(this, i)).ToList();
+
+    public List<CurvePointVm> Points { get; }
+    public string XHeader => "x" + (Field.XUnit.Length > 0 ? $" ({Field.XUnit})" : "");
+    public string YHeader => "y" + (Field.YUnit.Length > 0 ? $" ({Field.YUnit})" : "");
+    internal EepromEditor Editor => Ed;
+
+    public override void Reload()
+    {
+        foreach (var p in Points) p.Notify();
+    }
+}
+
+/// <summary>One support point of a curve: raw words shown through the field's XScale / YScale.</summary>
+public sealed class CurvePointVm : ObservableObject
+{
+    private readonly CurveFieldVm _curve;
+    private readonly int _addr;
+
+    public CurvePointVm(CurveFieldVm curve, int index) { _curve = curve; _addr = curve.Field.Addr + 4 * index; Label = Lang.L($"punkt {index + 1}", $"point {index + 1}"); }
+
+    public string Label { get; }
+    private decimal XScale => _curve.Field.XScale;
+    private decimal YScale => _curve.Field.YScale;
+    public decimal? InputValue { get => _curve.Editor.Be16(_addr) * XScale; set => Write(_addr, value, XScale); }
+    public decimal? OutputValue { get => _curve.Editor.Be16(_addr + 2) * YScale; set => Write(_addr + 2, value, YScale); }
+    public decimal InputMaximum => 0xFFFF * XScale;
+    public decimal OutputMaximum => 0xFFFF * YScale;
+    public string InputFormat => Format(XScale);
+    public string OutputFormat => Format(YScale);
+    public decimal InputIncrement => XScale;
+    public decimal OutputIncrement => YScale;
+
+    private static string Format(decimal scale) => scale < 1 ? "0." + new string('0', scale.Scale) : "0";
+
+    private void Write(int addr, decimal? value, decimal scale)
+    {
+        if (value is { } v) _curve.Editor.SetBe16(addr, (int)Math.Clamp(Math.Round(v / scale), 0, 0xFFFF));
+    }
+
+    public void Notify()
+    {
+        OnPropertyChanged(nameof(InputValue));
+        OnPropertyChanged(nameof(OutputValue));
+    }
+}
+
+/// <summary>List of invalid CCC parameters: a count, then (id, value) pairs.</summary>
+public sealed class CccListFieldVm : EeFieldVm
+{
+    public CccListFieldVm(EepromEditor ed, EeField f) : base(ed, f) => Reload();
+
+    private int Capacity => (Field.Len - 1) / 2;
+    public ObservableCollection<CccEntry> CccEntries { get; } = new();
+
+    /// <summary>Shown at most as the list's capacity, so a blank byte (0xFF) is not rewritten by the box's limit.</summary>
+    public decimal? CccCount
+    {
+        get => Math.Min(Ed.Get(Field.Addr), Capacity);
+        set
+        {
+            if (value is not { } v) return;
+            Ed.Set(Field.Addr, (byte)Math.Clamp(v, 0, Capacity));
+            Reload();
+        }
+    }
+
+    public override void Reload()
+    {
+        int n = Math.Min(Ed.Get(Field.Addr), Capacity);
+        while (CccEntries.Count > n) CccEntries.RemoveAt(CccEntries.Count - 1);
+        while (CccEntries.Count < n) CccEntries.Add(new CccEntry(Ed, Field.Addr + 1 + 2 * CccEntries.Count, CccEntries.Count));
+        foreach (var e in CccEntries) e.Notify();
+        OnPropertyChanged(nameof(CccCount));
+    }
+}
+
+public sealed class CccEntry : ObservableObject
+{
+    private readonly EepromEditor _ed;
+    private readonly int _addr;
+
+    public CccEntry(EepromEditor ed, int addr, int index) { _ed = ed; _addr = addr; Number = $"{index + 1}."; }
+
+    public string Number { get; }
+    public decimal? Id { get => _ed.Get(_addr); set { if (value is { } v) _ed.Set(_addr, (byte)v); OnPropertyChanged(nameof(Parameter)); } }
+    public decimal? Value { get => _ed.Get(_addr + 1); set { if (value is { } v) _ed.Set(_addr + 1, (byte)v); } }
+    /// <summary>id = CCC offset + 1; 0 is an empty entry.</summary>
+    public string Parameter => _ed.Get(_addr) == 0 ? "" : Lang.L($"CCC, offset {_ed.Get(_addr) - 1}", $"CCC offset {_ed.Get(_addr) - 1}");
+
+    public void Notify()
+    {
+        OnPropertyChanged(nameof(Id));
+        OnPropertyChanged(nameof(Value));
+        OnPropertyChanged(nameof(Parameter));
+    }
+}
+
+/// <summary>Any other field: its bytes as hex text; text of another length or not hex is refused.</summary>
+public sealed class HexFieldVm : EeFieldVm
+{
+    public HexFieldVm(EepromEditor ed, EeField f) : base(ed, f) { }
+
+    public string HexText
+    {
+        get => Convert.ToHexString(Ed.Cur, Field.Addr, Field.Len);
+        set
+        {
+            var b = Hex.B(value);
+            if (b.Length != Field.Len)
+                throw new FormatException(Lang.L($"oczekiwano {Field.Len} B", $"{Field.Len} B expected"));
+            for (int i = 0; i < b.Length; i++) Ed.Set(Field.Addr + i, b[i]);
+        }
+    }
+
+    public override void Reload() => OnPropertyChanged(nameof(HexText));
+}

@@ -224,7 +224,7 @@ public partial class MainViewModel : ObservableObject
         : (Connected ? AdapterId : Lang.L("Nie połączono", "Not connected"));
 
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanConnect), nameof(ConnectionText), nameof(CanFlash))]
+    [NotifyPropertyChangedFor(nameof(CanConnect), nameof(ConnectionText), nameof(CanFlash), nameof(CanToggleSleep))]
     private bool _connecting;
 
     [RelayCommand]
@@ -494,7 +494,7 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private void CancelOp() => _cts?.Cancel();
 
-    [RelayCommand]
+    [RelayCommand(AllowConcurrentExecutions = true)]
     private async Task ToggleBusSleep()
     {
         // A second press while quiet cancels the Run token. The loop then exits and EndQuiet wakes

@@ -42,8 +42,8 @@ public partial class MainWindow : Window
         header.Children.Add(addressButton);
         addressButton.Classes.Add("text");
         addressButton.Classes.Add("small");
-        addressButton.Bind(ContentControl.ContentProperty, new Binding("AddressText"));
-        addressButton.Bind(Button.CommandProperty, new Binding("ShowInHexCommand"));
+        addressButton.Bind(ContentControl.ContentProperty, new Binding("Address"));
+        addressButton.Bind(Button.CommandProperty, new Binding("ShowCommand"));
         // The tooltip goes through SetOrBind because the extension's result may be a binding
         // rather than a string.
         SetOrBind(addressButton, ToolTip.TipProperty,
@@ -71,8 +71,8 @@ public partial class MainWindow : Window
         var description = new TextBlock();
         root.Children.Add(description);
         description.Classes.Add("support");
-        description.Bind(TextBlock.TextProperty, new Binding("Description"));
-        description.Bind(Visual.IsVisibleProperty, new Binding("HasDescription"));
+        description.Bind(TextBlock.TextProperty, new Binding("Note"));
+        description.Bind(Visual.IsVisibleProperty, new Binding("HasNote"));
         description.SetValue(Layoutable.MarginProperty, new Thickness(8, 0, 0, 0), BindingPriority.Template);
 
         return root;
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
         var offset = new TextBlock();
         row.Children.Add(offset);
         offset.Classes.Add("mono");
-        offset.Bind(TextBlock.TextProperty, new Binding("OffsetText"));
+        offset.Bind(TextBlock.TextProperty, new Binding("Address"));
         // Each row is its own panel, so this fixed width is what keeps the byte cells of every row
         // lined up under one another.
         offset.Width = 34;
@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         // ItemsControl stacks items vertically by default, and the cells of one row must run
         // across.
         cells.ItemsPanel = new FuncTemplate<Panel?>(BuildHexCellsPanel);
-        cells.ItemTemplate = new FuncDataTemplate<HexCell>((_, _) => BuildHexCell());
+        cells.ItemTemplate = new FuncDataTemplate<HexCell>((_, _) => BuildCell());
 
         return row;
     }

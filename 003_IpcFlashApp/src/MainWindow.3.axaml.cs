@@ -22,11 +22,6 @@ namespace IpcFlash.App;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>Value cell: marked when changed or highlighted, with a tooltip.</summary>
     static Control BuildCell()
     {
@@ -38,31 +33,31 @@ public partial class MainWindow : Window
 
         var cell = new Border { Child = text };
         cell.Classes.Add("cell");
-        // The "changed" and "hl" classes follow Changed and Hl, so styles can mark the cell for
+        // The "changed" and "hl" classes follow Changed and Highlighted, so styles can mark the cell for
         // either.
         cell.BindClass("changed", new Binding("Changed"), null);
-        cell.BindClass("hl", new Binding("Hl"), null);
+        cell.BindClass("hl", new Binding("Highlighted"), null);
         cell.Bind(ToolTip.TipProperty, new Binding("Tip"));
         return cell;
     }
 
     /// <summary>Expandable group of fields, each shown by the editor for its kind.</summary>
-    static Control BuildFieldGroup()
+    Control BuildFieldGroup()
     {
         var support = new TextBlock { Margin = new Thickness(0, 0, 0, 4) };
         support.Classes.Add("support");
-        support.Bind(TextBlock.TextProperty, new Binding("Description"));
+        support.Bind(TextBlock.TextProperty, new Binding("Note"));
 
         var fields = new ItemsControl();
         fields.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
         // Templates are matched by the field's view-model type. A field of any other type gets
         // none of these editors.
-        fields.DataTemplates.Add(new FuncDataTemplate<FlagFieldVm>((_, _) => BuildFlagField()));
+        fields.DataTemplates.Add(new FuncDataTemplate<FlagFieldVm>((_, _) => BuildChoiceField()));
         fields.DataTemplates.Add(new FuncDataTemplate<NumberFieldVm>((_, _) => BuildNumberField()));
-        fields.DataTemplates.Add(new FuncDataTemplate<EnumFieldVm>((_, _) => BuildEnumField()));
-        fields.DataTemplates.Add(new FuncDataTemplate<BitsFieldVm>((_, _) => BuildBitsField()));
+        fields.DataTemplates.Add(new FuncDataTemplate<EnumFieldVm>((_, _) => CreateEnumField()));
+        fields.DataTemplates.Add(new FuncDataTemplate<BitsFieldVm>((_, _) => CreateFlagsField()));
         fields.DataTemplates.Add(new FuncDataTemplate<CurveFieldVm>((_, _) => BuildCurveField()));
-        fields.DataTemplates.Add(new FuncDataTemplate<CccListFieldVm>((_, _) => BuildCccListField()));
+        fields.DataTemplates.Add(new FuncDataTemplate<CccListFieldVm>((_, _) => BuildCccEntriesSection()));
         fields.DataTemplates.Add(new FuncDataTemplate<HexFieldVm>((_, _) => BuildHexField()));
 
         var group = new Expander
@@ -71,9 +66,9 @@ public partial class MainWindow : Window
             Margin = new Thickness(0, 0, 0, 6),
             Content = new StackPanel { Spacing = 4, Children = { support, fields } }
         };
-        // Header text and expanded state come from the group's Name and IsExpanded.
+        // Header text and expanded state come from the group's Name and Expanded.
         group.Bind(HeaderedContentControl.HeaderProperty, new Binding("Name"));
-        group.Bind(Expander.IsExpandedProperty, new Binding("IsExpanded"));
+        group.Bind(Expander.IsExpandedProperty, new Binding("Expanded"));
         return group;
     }
 }

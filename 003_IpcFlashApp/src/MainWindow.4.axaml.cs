@@ -11,8 +11,7 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// No binding here names a source, so each resolves against the DataContext that the returned
-    /// panel inherits. That object must offer GroupName, FirstLabel, SecondLabel, IsFirstChecked,
-    /// IsSecondChecked and Support.
+    /// panel inherits. That object must offer Group, OnLabel, OffLabel, IsOn, IsOff and BitText.
     /// </summary>
     private Control BuildChoiceField()
     {
@@ -36,20 +35,20 @@ public partial class MainWindow : Window
         var first = new RadioButton();
         options.Children.Add(first);
         // Both buttons bind the same group name, so checking one clears the other.
-        first.Bind(RadioButton.GroupNameProperty, new Binding("GroupName"));
-        first.Bind(ContentControl.ContentProperty, new Binding("FirstLabel"));
-        first.Bind(ToggleButton.IsCheckedProperty, new Binding("IsFirstChecked"));
+        first.Bind(RadioButton.GroupNameProperty, new Binding("Group"));
+        first.Bind(ContentControl.ContentProperty, new Binding("OnLabel"));
+        first.Bind(ToggleButton.IsCheckedProperty, new Binding("IsOn"));
 
         var second = new RadioButton();
         options.Children.Add(second);
-        second.Bind(RadioButton.GroupNameProperty, new Binding("GroupName"));
-        second.Bind(ContentControl.ContentProperty, new Binding("SecondLabel"));
-        second.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSecondChecked"));
+        second.Bind(RadioButton.GroupNameProperty, new Binding("Group"));
+        second.Bind(ContentControl.ContentProperty, new Binding("OffLabel"));
+        second.Bind(ToggleButton.IsCheckedProperty, new Binding("IsOff"));
 
         var support = new TextBlock();
         root.Children.Add(support);
         support.Classes.Add("support");
-        support.Bind(TextBlock.TextProperty, new Binding("Support"));
+        support.Bind(TextBlock.TextProperty, new Binding("BitText"));
         support.Margin = new Thickness(8, 0, 0, 0);
 
         return root;
@@ -78,7 +77,7 @@ public partial class MainWindow : Window
         value.Bind(NumericUpDown.ValueProperty, new Binding("Value"));
         // The control holds Value between 0 and the bound Maximum.
         value.Minimum = 0;
-        value.Bind(NumericUpDown.MaximumProperty, new Binding("Maximum"));
+        value.Bind(NumericUpDown.MaximumProperty, new Binding("Max"));
         // This shapes the display only, so a value of 2.5 shows as "3".
         value.FormatString = "0";
         value.Width = 160;
@@ -91,9 +90,21 @@ public partial class MainWindow : Window
         var support = new TextBlock();
         row.Children.Add(support);
         support.Classes.Add("support");
-        support.Bind(TextBlock.TextProperty, new Binding("Support"));
+        support.Bind(TextBlock.TextProperty, new Binding("HexValue"));
         support.VerticalAlignment = VerticalAlignment.Center;
 
+        return root;
+    }
+
+    /// <summary>Any other field: its bytes as hex text.</summary>
+    private Control BuildHexField()
+    {
+        var root = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
+        root.Children.Add(new ContentControl { Template = this.FindResource("FieldHeader") as IControlTemplate });
+        var text = new TextBox { Margin = new Thickness(8, 4, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, MinWidth = 160 };
+        text.Classes.Add("mono");
+        text.Bind(TextBox.TextProperty, new Binding("HexText"));
+        root.Children.Add(text);
         return root;
     }
 }

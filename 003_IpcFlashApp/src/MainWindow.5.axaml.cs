@@ -13,7 +13,7 @@ public partial class MainWindow : Window
 {
     /// <summary>
     /// Builds a choice field with a header, a radio-button row and a drop-down, both fed from
-    /// FieldHeads; the EnumFieldHeaders and HasFields bindings decide which of them shows.
+    /// Options; the UseRadio and UseCombo bindings decide which of them shows.
     /// </summary>
     private Control CreateEnumField()
     {
@@ -27,8 +27,8 @@ public partial class MainWindow : Window
 
         var options = new ItemsControl();
         panel.Children.Add(options);
-        options.Bind(ItemsControl.ItemsSourceProperty, new Binding("FieldHeads"));
-        options.Bind(Visual.IsVisibleProperty, new Binding("EnumFieldHeaders"));
+        options.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
+        options.Bind(Visual.IsVisibleProperty, new Binding("UseRadio"));
         options.Margin = new Thickness(8, 4, 0, 0);
         options.ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal });
         // The item argument is ignored because the generated control binds against the item set as
@@ -37,10 +37,10 @@ public partial class MainWindow : Window
 
         var combo = new ComboBox();
         panel.Children.Add(combo);
-        combo.Bind(ItemsControl.ItemsSourceProperty, new Binding("FieldHeads"));
-        combo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedHead"));
+        combo.Bind(ItemsControl.ItemsSourceProperty, new Binding("Options"));
+        combo.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Selected"));
         combo.MinWidth = 280;
-        combo.Bind(Visual.IsVisibleProperty, new Binding("HasFields"));
+        combo.Bind(Visual.IsVisibleProperty, new Binding("UseCombo"));
         combo.Margin = new Thickness(8, 4, 0, 0);
         combo.ItemTemplate = new FuncDataTemplate<EnumOption>((_, _) => CreateEnumOptionText());
 
@@ -51,7 +51,7 @@ public partial class MainWindow : Window
     {
         var button = new RadioButton();
         // Radio buttons with the same GroupName uncheck each other.
-        button.Bind(RadioButton.GroupNameProperty, new Binding("GroupName"));
+        button.Bind(RadioButton.GroupNameProperty, new Binding("Group"));
         button.Bind(ContentControl.ContentProperty, new Binding("Label"));
         button.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
         button.Margin = new Thickness(0, 0, 16, 0);
@@ -111,5 +111,17 @@ public partial class MainWindow : Window
         summary.Inlines.Add(hex);
 
         return panel;
+    }
+
+    /// <summary>One bit the firmware reads: a check box with its meaning and readers.</summary>
+    private static Control CreateBitItem()
+    {
+        var box = new CheckBox();
+        box.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSet"));
+        box.Bind(ToolTip.TipProperty, new Binding("Readers"));
+        var label = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        box.Content = label;
+        return box;
     }
 }

@@ -137,4 +137,57 @@ public partial class MainWindow : Window
         else
             block.Text = value as string;
     }
+
+    /// <summary>Curve: header, column headings, one row per support point, and the note on how the firmware reads it.</summary>
+    private Control BuildCurveField()
+    {
+        var section = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
+        section.Children.Add(new ContentControl { Template = this.FindResource("FieldHeader") as IControlTemplate });
+
+        var headingRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(8, 2, 0, 0) };
+        headingRow.Children.Add(new TextBlock { Width = 70 });
+        var xHeading = new TextBlock { Width = 140 };
+        xHeading.Classes.Add("label");
+        xHeading.Bind(TextBlock.TextProperty, new Binding("XHeader"));
+        headingRow.Children.Add(xHeading);
+        headingRow.Children.Add(new TextBlock { Width = 6 });
+        var yHeading = new TextBlock { Width = 140 };
+        yHeading.Classes.Add("label");
+        yHeading.Bind(TextBlock.TextProperty, new Binding("YHeader"));
+        headingRow.Children.Add(yHeading);
+        section.Children.Add(headingRow);
+
+        var points = new ItemsControl { Margin = new Thickness(8, 2, 0, 0) };
+        points.Bind(ItemsControl.ItemsSourceProperty, new Binding("Points"));
+        points.ItemTemplate = new FuncDataTemplate<CurvePointVm>((_, _) => BuildSupportPointRow());
+        section.Children.Add(points);
+
+        var note = new TextBlock { Margin = new Thickness(8, 2, 0, 0) };
+        note.Classes.Add("support");
+        SetLocalizedText(note, new LExtension("Punkty po ostatnim rosnącym x są pomijane (curve_interp); 0xFFFF = koniec.",
+            "Points after the last rising x are ignored (curve_interp); 0xFFFF = end."));
+        section.Children.Add(note);
+        return section;
+    }
+
+    /// <summary>Entry of the CCC list: number, id, value and the parameter the id names.</summary>
+    private static Control BuildCccEntryRow()
+    {
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(0, 1, 0, 1) };
+        var number = new TextBlock { Width = 30, VerticalAlignment = VerticalAlignment.Center };
+        number.Classes.Add("support");
+        number.Bind(TextBlock.TextProperty, new Binding("Number"));
+        row.Children.Add(number);
+        foreach (var path in new[] { "Id", "Value" })
+        {
+            var field = new NumericUpDown { Width = 110, Minimum = 0m, Maximum = 255m, FormatString = "0" };
+            field.Bind(NumericUpDown.ValueProperty, new Binding(path));
+            row.Children.Add(field);
+        }
+        var parameter = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        parameter.Classes.Add("support");
+        parameter.Bind(TextBlock.TextProperty, new Binding("Parameter"));
+        row.Children.Add(parameter);
+        return row;
+    }
 }

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Platform.Storage;
 namespace IpcFlash.App;
 
@@ -8,6 +9,11 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        // The EEPROM page is built in code: the field header every field builder looks up, and the
+        // item templates of the hex grid and of the field groups.
+        Resources["FieldHeader"] = CreateFieldRowTemplate();
+        HexGrid.ItemTemplate = new FuncDataTemplate<HexRow>((_, _) => BuildHexRow());
+        FieldGroups.ItemTemplate = new FuncDataTemplate<FieldGroup>((_, _) => BuildFieldGroup());
         Title = $"IpcFlash {Core.AppInfo.Version} — Convers+ (1412-vFL)";
         // The constructor does not set DataContext, so the helpers are wired once the window
         // opens. If DataContext is not a MainViewModel, none are assigned.
