@@ -144,17 +144,15 @@ public partial class MainWindow : Window
         var section = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
         section.Children.Add(new ContentControl { Template = this.FindResource("FieldHeader") as IControlTemplate });
 
+        // Headings over the two value columns of BuildSupportPointRow, spaced the same way.
         var headingRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, Margin = new Thickness(8, 2, 0, 0) };
-        headingRow.Children.Add(new TextBlock { Width = 70 });
-        var xHeading = new TextBlock { Width = 140 };
-        xHeading.Classes.Add("label");
-        xHeading.Bind(TextBlock.TextProperty, new Binding("XHeader"));
-        headingRow.Children.Add(xHeading);
-        headingRow.Children.Add(new TextBlock { Width = 6 });
-        var yHeading = new TextBlock { Width = 140 };
-        yHeading.Classes.Add("label");
-        yHeading.Bind(TextBlock.TextProperty, new Binding("YHeader"));
-        headingRow.Children.Add(yHeading);
+        foreach (var (width, path) in new[] { (70, ""), (140, "XHeader"), (6, ""), (140, "YHeader") })
+        {
+            var heading = new TextBlock { Width = width };
+            heading.Classes.Add("label");
+            if (path.Length > 0) heading.Bind(TextBlock.TextProperty, new Binding(path));
+            headingRow.Children.Add(heading);
+        }
         section.Children.Add(headingRow);
 
         var points = new ItemsControl { Margin = new Thickness(8, 2, 0, 0) };

@@ -25,6 +25,7 @@ new Thread(() =>
 const string ElmBanner = "ELM327 v1.5", StnBanner = "STN2120 v5.10.3";
 bool echo = true, headers = true, spaces = true, caf = true, replies = true, afterBaud = false;
 uint header = 0x7DF;
+uint? receiveFilter = null;
 int timeoutMs = 0x32 * 4;
 
 void Send(string s) { var b = Encoding.Latin1.GetBytes(s); output.Write(b); output.Flush(); }
@@ -58,6 +59,7 @@ List<string> Collect(int waitMs, int maxFrames)
         if (due > end) break;
         while (Environment.TickCount64 < due) Thread.Sleep(1);
         cluster.Bus.RemoveAt(0);
+        if (receiveFilter is { } only && id != only) continue;
         lines.Add(Frame(id, data));
         if (caf && data[0] >> 4 == 1) cluster.OnFrame(Cluster.RxPhys, [0x30, 0x00, 0x00]);
     }
@@ -134,6 +136,7 @@ string? Answer(string line)
         return null;
     }
     if (cmd.StartsWith("ATST") && cmd.Length == 6) { timeoutMs = Convert.ToInt32(cmd[4..], 16) * 4; return "OK"; }
+    if (cmd.StartsWith("ATCRA")) { receiveFilter = cmd.Length > 5 ? Convert.ToUInt32(cmd[5..], 16) : null; return "OK"; }
     if (cmd.StartsWith("ATSH")) { header = Convert.ToUInt32(cmd[4..], 16); return "OK"; }
     if (cmd.StartsWith("STPX")) return Stpx(line);
     if (cmd.StartsWith("AT") || cmd.StartsWith("ST")) return "OK";
