@@ -163,7 +163,7 @@ public sealed class Uds
         {
             int n = Math.Min(block, (int)size - pos);
             var r = Request([0x36, cc], expectLen: n + 2);
-            if (r.Length < 2 || r[1] != cc || r.Length - 2 > (int)size - pos || r.Length == 2)
+            if (r.Length <= 2 || r[1] != cc || r.Length - 2 > (int)size - pos)
                 throw new UdsException(Lang.L($"upload: zły blok {Short(r)}", $"upload: bad block {Short(r)}"));
             r.AsSpan(2).CopyTo(data.AsSpan(pos));
             pos += r.Length - 2;
