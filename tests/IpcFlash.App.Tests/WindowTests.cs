@@ -138,6 +138,27 @@ public class WindowTests
     }
 
     [AvaloniaFact]
+    public async Task Eeprom_FilterNarrowsTheGroupsAndAnAddressShowsItsBytes()
+    {
+        var (vm, w) = Open();
+        var path = EepromFile();
+        vm.PickOpenAsync = (_, _) => Task.FromResult<string?>(path);
+        await vm.OpenEepromFileCommand.ExecuteAsync(null);
+        vm.SetPageCommand.Execute("1");
+        vm.Ee.Filter = "tank";
+        Thread.Sleep(400);
+        Settle(w);
+        var field = Assert.Single(Assert.Single(vm.Ee.Groups).Fields);
+        Assert.Equal(0x157, field.Field.Addr);
+        var address = Field<Button>(w, b => b.DataContext == field && Equals(b.Content, "0x157"));
+        address.Command!.Execute(null);
+        Settle(w);
+        Assert.StartsWith("0x157  CCC: tank variant  = FF", vm.Ee.Selection);
+        var cell = w.FindControl<ItemsControl>("HexGrid")!.All<Border>().First(b => b.DataContext is HexCell { Addr: 0x157 });
+        Assert.Contains("hl", cell.Classes);
+    }
+
+    [AvaloniaFact]
     public async Task Connect_AgainstTheStandIn_FillsTheConnectionText()
     {
         using var s = new StandIn();
