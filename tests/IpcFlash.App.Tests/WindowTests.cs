@@ -63,6 +63,17 @@ public class WindowTests
         return path;
     }
 
+    /// <summary>The window on the EEPROM page with the image opened through the view model's file command.</summary>
+    static async Task<(MainViewModel Vm, MainWindow W)> OpenEeprom()
+    {
+        var (vm, w) = Open();
+        var path = EepromFile();
+        vm.PickOpenAsync = (_, _) => Task.FromResult<string?>(path);
+        await vm.OpenEepromFileCommand.ExecuteAsync(null);
+        vm.SetPageCommand.Execute("1");
+        return (vm, w);
+    }
+
     static T Field<T>(MainWindow w, Func<T, bool> pick) where T : Control => w.All<T>().First(pick);
     static string Cell(MainWindow w, int addr) =>
         w.FindControl<ItemsControl>("HexGrid")!.All<TextBlock>().First(t => t.DataContext is HexCell c && c.Addr == addr).Text!;
@@ -70,11 +81,7 @@ public class WindowTests
     [AvaloniaFact]
     public async Task Eeprom_EveryFieldKindShowsTheImageAndWritesItsBytes()
     {
-        var (vm, w) = Open();
-        var path = EepromFile();
-        vm.PickOpenAsync = (_, _) => Task.FromResult<string?>(path);
-        await vm.OpenEepromFileCommand.ExecuteAsync(null);
-        vm.SetPageCommand.Execute("1");
+        var (vm, w) = await OpenEeprom();
         Settle(w);
         Assert.Equal(EepromView.GroupOrder.Length, vm.Ee.Groups.Count);
         foreach (var e in w.All<Expander>().ToList()) e.IsExpanded = true;
@@ -140,11 +147,7 @@ public class WindowTests
     [AvaloniaFact]
     public async Task Eeprom_FilterNarrowsTheGroupsAndAnAddressShowsItsBytes()
     {
-        var (vm, w) = Open();
-        var path = EepromFile();
-        vm.PickOpenAsync = (_, _) => Task.FromResult<string?>(path);
-        await vm.OpenEepromFileCommand.ExecuteAsync(null);
-        vm.SetPageCommand.Execute("1");
+        var (vm, w) = await OpenEeprom();
         vm.Ee.Filter = "tank";
         Thread.Sleep(400);
         Settle(w);
