@@ -40,7 +40,6 @@ public static class Lang
         ("prąd silników wskazówek", "gauge stepper current"),
         ("dolna granica uśredniania obrotów", "lower limit of RPM averaging"),
         ("górna granica uśredniania obrotów", "upper limit of RPM averaging"),
-        ("lista CCC", "CCC list"),
         ("słowa drivera wskazówek", "gauge driver words"),
         ("bajt", "byte"),
     }.OrderByDescending(p => p.Item1.Length).ToArray();
