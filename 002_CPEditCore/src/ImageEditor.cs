@@ -132,7 +132,7 @@ public sealed class ImageEditor
 
         p.Placement = Placement.Append;
         p.TargetHeader = start; p.TargetData = start + 12;
-        p.FreeAfter = Ext.AllocLimit - AlignUp16(start + (uint)needed + 16);
+        p.FreeAfter = (uint)Math.Max(0, (long)Ext.AllocLimit - (long)AlignUp16(start + (uint)needed + 16));
         p.Warnings.Add($"Nowe dane ({rle.Length} B) nie mieszczą się w obecnym miejscu ({img.Capacity} B) – " +
                        $"zostaną dopisane w wolnym obszarze pod 0x{start:X8}, a wskaźniki w deskryptorze przepięte. Stare dane zostają nietknięte.");
         // Other words pointing at the old data/header, in both flash blocks:

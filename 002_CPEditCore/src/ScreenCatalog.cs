@@ -573,8 +573,8 @@ public sealed class ScreenCatalog
                 switch (o.Kind)
                 {
                     case ScreenOpKind.Macro:
-                        // Macro calls at depth 1 are ignored. Images from a macro get element
-                        // index -1 so they do not map to a record operation.
+                        // Macro calls at depth 1 are ignored. Images and texts from a macro get
+                        // element index -1 so they do not map to a record operation.
                         if (depth == 0) Run(MacroOps(r.Language, o.Arg), 1); // makra mogą zawierać tylko opcje, bez wywołań
                         break;
                     case ScreenOpKind.Param:
@@ -600,7 +600,7 @@ public sealed class ScreenCatalog
                     case ScreenOpKind.Text or ScreenOpKind.DynText when font is { } f:
                     {
                         var text = ExpandPreFlText(o, r.Language);
-                        cv.Text(text, o.X, o.Y, f, colour, align, "tekst \"" + ClusterText.Decode(text) + "\"" + (o.Kind == ScreenOpKind.DynText ? " (ze słownika)" : ""), i);
+                        cv.Text(text, o.X, o.Y, f, colour, align, "tekst \"" + ClusterText.Decode(text) + "\"" + (o.Kind == ScreenOpKind.DynText ? " (ze słownika)" : ""), depth == 0 ? i : -1);
                         break;
                     }
                 }
