@@ -218,10 +218,10 @@ public static partial class EepromView
         return f with { Name = Cap(Lang.Map(f.Name)), Note = NoteText(), OnLabel = Lang.Map(f.OnLabel), OffLabel = Lang.Map(f.OffLabel) };
     }
 
-    /// <summary>Resolve a reader list: firmware addresses → function names (numbers without a known
-    /// name are shown in hex), other words (MS 0x06C bit 1, MS 0x220) are kept as-is.</summary>
+    /// <summary>Resolve a reader list: firmware addresses (four or five hex digits) → function names
+    /// (numbers without a known name are shown in hex), other words (MS 0x06C bit 1, MS 0x220) are kept as-is.</summary>
     public static string Readers(string who) => string.Join(", ", who.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w =>
-        int.TryParse(w, NumberStyles.HexNumber, null, out int a) && w.Any(char.IsDigit)
+        w.Length >= 4 && int.TryParse(w, NumberStyles.HexNumber, null, out int a) && w.Any(char.IsDigit)
             ? ReaderNames.TryGetValue(a, out var n) ? n : $"0x{a:X5}"
             : w));
 

@@ -48,6 +48,8 @@ public sealed class ElmCanBus : ICanBus
                 $"No ELM327/STN adapter (AT I = '{AdapterId}', banner = '{warm}')"));
         if (!Looks(AdapterId)) AdapterId = warm;
         At("STP53"); At("AT CAF0"); At("AT AL"); At("AT ST 20");
+        // The warm start cleared the adapter's filter, so the cached id is reset and AT CRA is sent.
+        _rxId = 0xFFFFFFFF;
         RxId = 0x728;
         // Resets the header cache so the next Send re-issues AT SH after the adapter reset.
         _header = 0xFFFFFFFF;

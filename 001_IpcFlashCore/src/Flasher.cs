@@ -450,9 +450,9 @@ public sealed class Flasher
         uint start = target == FlashTarget.Main ? 0x5000u : 0x3000_0000u;
         int size = target == FlashTarget.Main ? 0xFB000 : 0x0020_0000;
         var buf = new byte[size];
-        // Bytes not covered by any block keep this fill value. A page counts as changed wherever
-        // the current flash differs from it.
-        Array.Fill(buf, (byte)0xEF);
+        // Bytes not covered by any block stay erased (0xFF), as a plain VBF write leaves them. A
+        // page counts as changed wherever the current flash differs from it.
+        Array.Fill(buf, (byte)0xFF);
         // Assumes every block lies inside the target area. Otherwise the offset is out of range
         // and Array.Copy throws.
         foreach (var r in img.Regions) Array.Copy(r.Data, 0, buf, (int)(r.Addr - start), r.Data.Length);

@@ -86,6 +86,12 @@ public class BusTests
         Assert.Equal(changed[0x1000..0x2000], flasher.DumpMemory(0x6000, 0x1000));
         Assert.All(flasher.DumpMemory(0x5000, 0x1000), b => Assert.Equal(0xFF, b));
         Assert.Contains(s.Log, l => l.Contains("Bootloader"));
+        // An image covering one sector against erased flash: the bytes it leaves out count as erased.
+        var erased = new byte[Firmware.MainSize];
+        Array.Fill(erased, (byte)0xFF);
+        s.Log.Clear();
+        flasher.WriteDelta(FlashTarget.Main, StandIn.Vbf("EXE", [(0x5000, StandIn.Pattern(0x1000, 6))], []), erased, 0x5000);
+        Assert.Contains(s.Log, l => l.StartsWith("Delta: changed pages: 1 ") || l.StartsWith("Delta: zmienione strony: 1 "));
         adapter.Dispose();
     }
 
@@ -197,7 +203,10 @@ public class BusTests
     public void RawCan_IsoTpCarriesMultiFrameBothWays()
     {
         using var s = new StandIn();
-        var bus = new ElmCanBus(FtdiLink.OpenBest(s.Port, 115200));
+        var link = FtdiLink.OpenBest(s.Port, 115200);
+        // A receive filter left in the adapter is replaced by Init's own.
+        link.Command("AT CRA 7E8", 1000);
+        var bus = new ElmCanBus(link);
         bus.Init();
         var uds = new Uds(new IsoTpChannel(bus));
         uds.StartDiagnosticSession(2);
