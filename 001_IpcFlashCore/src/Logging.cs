@@ -10,7 +10,7 @@ public static class Logging
     public sealed class Sink : IDisposable
     {
         private readonly Action<string> _ui;
-        private readonly StreamWriter? _file;
+        private StreamWriter? _file;
         private readonly object _lock = new();
 
         public Sink(Action<string> ui, string? path)
@@ -27,7 +27,8 @@ public static class Logging
 
         public void Dispose()
         {
-            lock (_lock) _file?.Dispose();
+            // A line written after this reaches only the screen.
+            lock (_lock) { _file?.Dispose(); _file = null; }
         }
     }
 

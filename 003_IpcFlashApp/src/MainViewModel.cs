@@ -188,7 +188,8 @@ public partial class MainViewModel : ObservableObject
     private void Append(string line)
     {
         // Before a sink is opened, lines go only to the on-screen log.
-        if (_sink != null) _sink.Write(line);
+        var sink = _sink;
+        if (sink != null) sink.Write(line);
         else UiLog(line);
     }
     /// <summary>
@@ -633,7 +634,8 @@ public partial class MainViewModel : ObservableObject
                 Status = Lang.L("Delta wymaga obrazu bazowego", "Delta needs a base image");
                 return;
             }
-            baseline = LoadFullMain(BaselinePath);
+            try { baseline = LoadFullMain(BaselinePath); }
+            catch (Exception e) { Status = CannotRead + e.Message; return; }
         }
         // cała sesja jest pisana po walidacji całości; gdy VBF nie da się zbudować,
         // połowa licznika nie dostaje nowego oprogramowania
@@ -746,7 +748,8 @@ public partial class MainViewModel : ObservableObject
         var path = await PickSaveAsync($"eeprom_{DateTime.Now:yyyyMMdd_HHmmss}.bin");
         if (path != null)
         {
-            File.WriteAllBytes(path, Ee.Cur);
+            try { File.WriteAllBytes(path, Ee.Cur); }
+            catch (Exception e) { Status = e.Message; return; }
             Append(Lang.L("Zapisano ", "Saved ") + path);
         }
     }
@@ -782,13 +785,13 @@ public partial class MainViewModel : ObservableObject
             Ee.Commit();
     }
 
-    /// <summary>Pamięć programu main (0x5000–0xFFFFF), luki wypełnione 0xEF.</summary>
+    /// <summary>Pamięć programu main (0x5000–0xFFFFF), luki wypełnione 0xFF (skasowane).</summary>
     private static byte[] LoadFullMain(string path)
     {
         // 0x100000 - 0x5000 = 0xFB000 (1028096) bytes, and index 0 is address 0x5000. Bytes not
-        // covered stay 0xEF.
+        // covered stay erased (0xFF).
         var full = new byte[0x100000 - 0x5000];
-        Array.Fill(full, (byte)0xEF);
+        Array.Fill(full, (byte)0xFF);
         if (path.EndsWith(".vbf", StringComparison.OrdinalIgnoreCase))
         {
             foreach (var r in VbfImage.Load(path).Regions)
@@ -798,7 +801,7 @@ public partial class MainViewModel : ObservableObject
         {
             var data = File.ReadAllBytes(path);
             // A BIN is taken as starting at 0x5000. A longer file is cut to 1028096 bytes, and a
-            // shorter one leaves an 0xEF tail.
+            // shorter one leaves an 0xFF tail.
             Array.Copy(data, full, Math.Min(data.Length, full.Length));
         }
         return full;

@@ -50,6 +50,12 @@ public class ControlsTests
         scope.SampleCount = new ScopeSamples(Enumerable.Range(0, 5).Select(t => new ScopeSample(t, [1000f * t])));
         Dispatcher.UIThread.RunJobs();
         Assert.True(Count(win.CaptureRenderedFrame()!, 0x57, 0xB0, 0xF9) > 100);
+        // A fifth channel takes its colour from the start of the palette again.
+        scope.HiddenIndices = [0];
+        scope.DataEnds = [3, 3, 3, 3, 3];
+        scope.SampleCount = new ScopeSamples(Enumerable.Range(0, 5).Select(t => new ScopeSample(t, [0, 0, 0, 0, 10f * t])));
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(Count(win.CaptureRenderedFrame()!, 0x57, 0xB0, 0xF9) > 100);
     }
 
     [AvaloniaFact]
@@ -73,6 +79,9 @@ public class ControlsTests
         win.MouseMove(new Point(299, 50));
         win.MouseUp(new Point(299, 50), MouseButton.Left);
         Assert.Equal(90, editor.Points[1].Temp);
+        // A single click on empty space adds no point.
+        win.MouseDown(new Point(150, 150), MouseButton.Left);
+        win.MouseUp(new Point(150, 150), MouseButton.Left);
         Assert.Equal(3, editor.Points.Count);
     }
 

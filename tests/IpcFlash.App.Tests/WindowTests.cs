@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using CPEdit.Core;
 using IpcFlash.Core;
 using IpcFlash.Core.Tests;
 
@@ -142,6 +143,11 @@ public class WindowTests
         Assert.Equal("05", Cell(w, 0x151));
         Assert.True(kmRadio.IsChecked);
         Assert.Equal("A002FFFF", hex.Text);
+
+        // Saving where no file can be made leaves the reason in the status line.
+        vm.PickSaveAsync = _ => Task.FromResult<string?>(Path.Combine(Path.GetTempPath(), "no-such-folder", "ee.bin"));
+        await vm.SaveEepromFileCommand.ExecuteAsync(null);
+        Assert.Contains("no-such-folder", vm.Status);
     }
 
     [AvaloniaFact]
@@ -174,5 +180,19 @@ public class WindowTests
         await vm.ConnectCommand.ExecuteAsync(null);
         Assert.False(vm.Connected);
         Assert.Equal("Not connected", vm.ConnectionText);
+    }
+
+    [AvaloniaFact]
+    public async Task WriteMain_DeltaWithAnUnreadableBase_SaysSoInTheStatus()
+    {
+        var (vm, _) = Open();
+        var vbf = Path.GetTempFileName();
+        File.WriteAllBytes(vbf, VbfFile.Build(VbfFile.DefaultHeader("TEST-EXE", "EXE"), [(0x5000u, new byte[Firmware.MainSize])], []));
+        vm.SblPath = vbf;
+        vm.MainPath = vbf;
+        vm.BaselinePath = Path.Combine(Path.GetTempPath(), "no-such-folder", "base.bin");
+        vm.DeltaMode = true;
+        await vm.WriteMainCommand.ExecuteAsync(null);
+        Assert.StartsWith("cannot read: ", vm.Status);
     }
 }

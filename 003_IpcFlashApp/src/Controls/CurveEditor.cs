@@ -133,7 +133,8 @@ public sealed partial class CurveEditor : Control
         }
         else
         {
-            Points.Add(new CurvePoint(0, 100, 1.0));
+            // A single click on empty space adds nothing; only a double-tap does.
+            return;
         }
 
         MoveEdges();

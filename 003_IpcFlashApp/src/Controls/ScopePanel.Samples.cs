@@ -26,8 +26,6 @@ public sealed partial class ScopePanel
     public static readonly StyledProperty<ScopeSamples> SampleCountProperty =
         AvaloniaProperty.Register<ScopePanel, ScopeSamples>(nameof(SampleCount), new ScopeSamples());
 
-    static ScopePanel() => AffectsRender<ScopePanel>(SampleCountProperty);
-
     /// <summary>The samples plotted; set a new collection to redraw.</summary>
     public ScopeSamples SampleCount { get => GetValue(SampleCountProperty); set => SetValue(SampleCountProperty, value); }
 }

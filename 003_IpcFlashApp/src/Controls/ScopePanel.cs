@@ -31,10 +31,10 @@ public sealed partial class ScopePanel : Control
     public static readonly StyledProperty<double> MarginBottomProperty =
         AvaloniaProperty.Register<ScopePanel, double>(nameof(MarginBottom), 20);
 
-    public ScopePanel()
+    static ScopePanel()
     {
         AffectsRender<ScopePanel>(YLimitsProperty, DataEndsProperty, HiddenIndicesProperty, CursorTimeProperty,
-            ShowCursorProperty, MarginLeftProperty, MarginBottomProperty);
+            ShowCursorProperty, MarginLeftProperty, MarginBottomProperty, SampleCountProperty);
     }
 
     /// <summary>[lastMaxY, lastAvgY, maxChannelY, maxTimeX] — Y-axis upper bounds.</summary>
@@ -106,7 +106,7 @@ public sealed partial class ScopePanel : Control
             // The channel is skipped when no sample falls within its data end.
             if (start == 0 || SampleCount[0].Time > DataEnds[e] || DataEnds[e] < 0)
                 continue;
-            var pen = new Pen(new SolidColorBrush(Palette[e]), 2.2)
+            var pen = new Pen(new SolidColorBrush(Palette[e % Palette.Length]), 2.2)
             { LineJoin = PenLineJoin.Round, LineCap = PenLineCap.Round };
 
             for (int n = 0; n < start; n++)
