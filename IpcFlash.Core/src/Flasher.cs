@@ -14,8 +14,8 @@ using CPEdit.Core;
 /// </summary>
 public sealed class Flasher
 {
-    private Uds cf;
-    public Flasher(Uds uds) { cf = uds; }
+    private readonly Uds _uds;
+    public Flasher(Uds uds) { _uds = uds; }
     public Action<string>? Log { get; set; }
     public Action<string, double>? Progress { get; set; }               // phase, 0..1
     public CancellationToken Cancel { get; set; } = CancellationToken.None;
@@ -86,7 +86,7 @@ public sealed class Flasher
         Say(Lang.L($">>> RATUNEK: wyłącz i włącz teraz zasilanie licznika (KL30 off/on) – czekam do {maxMs / 60000.0:0.#} min na bootloader <<<",
                    $">>> RESCUE: power-cycle the cluster now (KL30 off/on) – waiting up to {maxMs / 60000.0:0.#} min for the bootloader <<<"));
         var sw = Stopwatch.StartNew();
-        bool ok = cf.CatchProgrammingSession(maxMs, i =>
+        bool ok = _uds.CatchProgrammingSession(maxMs, i =>
         {
             Progress?.Invoke(Lang.L("Czekanie na PBL", "Waiting for PBL"), Math.Min(1.0, sw.ElapsedMilliseconds / (double)maxMs));
             // Progress tracks elapsed time against maxMs. A status line is logged every 200
@@ -107,22 +107,22 @@ public sealed class Flasher
         if (!string.Equals(sbl.PartType, "SBL", StringComparison.OrdinalIgnoreCase))
             throw new UdsException(Lang.L($"VBF SBL ma typ części {sbl.PartType}, oczekiwano SBL", $"SBL VBF has part type {sbl.PartType}, expected SBL"));
         // The quiet bus is switched on before the rescue wait and the session start.
-        if (QuietBus && !cf.BusQuiet) cf.QuietBus();
+        if (QuietBus && !_uds.BusQuiet) _uds.QuietBus();
         if (rescue) WaitForBootloader();
         Say(Lang.L("Start sesji programowania", "Starting programming session"));
-        cf.StartDiagnosticSession(2);
+        _uds.StartDiagnosticSession(2);
         Say(Lang.L("Security access (odblokowanie ECU)", "Security access (unlocking ECU)"));
-        cf.SecurityAccess();
+        _uds.SecurityAccess();
         Say(Lang.L($"Wgrywanie bootloadera {sbl.PartNumber}", $"Writing bootloader {sbl.PartNumber}"));
         foreach (var r in sbl.Regions)
         {
             Cancel.ThrowIfCancellationRequested();
-            Timed($"SBL 0x{r.Addr:X}", r.Data.Length, () => cf.Download(r.Addr, r.Data, n => Step("SBL", n, r.Data.Length)));
+            Timed($"SBL 0x{r.Addr:X}", r.Data.Length, () => _uds.Download(r.Addr, r.Data, n => Step("SBL", n, r.Data.Length)));
         }
         Say(Lang.L($"Uruchamianie procedury 0x0301 (przekazanie sterowania do SBL, call 0x{sbl.Call:X})",
                    $"Starting routine 0x0301 (handing control to the SBL, call 0x{sbl.Call:X})"));
         // Called only after every SBL block has been downloaded.
-        cf.StartSbl(sbl.Call);
+        _uds.StartSbl(sbl.Call);
     }
 
     /// <summary>
@@ -256,7 +256,7 @@ public sealed class Flasher
             // instead of restarting.
             long baseDone = done;
             Timed(Lang.L($"blok 0x{r.Addr:X8}+0x{r.Data.Length:X}", $"block 0x{r.Addr:X8}+0x{r.Data.Length:X}"), r.Data.Length,
-                  () => cf.Download(r.Addr, r.Data, n => Step(Lang.L("Zapis", "Writing"), baseDone + n, total)));
+                  () => _uds.Download(r.Addr, r.Data, n => Step(Lang.L("Zapis", "Writing"), baseDone + n, total)));
             done += r.Data.Length;
         }
         if (Verify) VerifyBlocks(img);
@@ -314,7 +314,7 @@ public sealed class Flasher
             long baseDone = done;
             byte[] back = Array.Empty<byte>();
             Timed(Lang.L($"weryfikacja 0x{r.Addr:X8}+0x{r.Data.Length:X}", $"verify 0x{r.Addr:X8}+0x{r.Data.Length:X}"), r.Data.Length,
-                  () => back = cf.Upload(r.Addr, (uint)r.Data.Length, n => Step(Lang.L("Weryfikacja", "Verifying"), baseDone + n, total)));
+                  () => back = _uds.Upload(r.Addr, (uint)r.Data.Length, n => Step(Lang.L("Weryfikacja", "Verifying"), baseDone + n, total)));
             // A short read-back also stops the prefix. When the mismatch lies past the returned
             // data, "--" is shown.
             int n = r.Data.AsSpan().CommonPrefixLength(back);
@@ -344,11 +344,11 @@ public sealed class Flasher
     {
         // Without the quiet bus the whole region is one request. On the quiet bus each sector is
         // its own request, with cancellation checked between them.
-        if (!cf.BusQuiet) { cf.EraseMemory(start, len); return; }
+        if (!_uds.BusQuiet) { _uds.EraseMemory(start, len); return; }
         foreach (var s in FlashSectors.Covering(start, len))
         {
             Cancel.ThrowIfCancellationRequested();
-            cf.EraseMemory(s.Start, s.Length);
+            _uds.EraseMemory(s.Start, s.Length);
         }
     }
 
@@ -378,7 +378,7 @@ public sealed class Flasher
             Say(Lang.L($"Kasowanie 0x{r.Addr:X8}+0x{r.Data.Length:X}", $"Erasing 0x{r.Addr:X8}+0x{r.Data.Length:X}"));
             Erase(r.Addr, (uint)r.Data.Length);
             int baseDone = done;
-            Timed($"region 0x{r.Addr:X8}", r.Data.Length, () => cf.Download(r.Addr, r.Data, n => Step("Delta", baseDone + n, (int)total)));
+            Timed($"region 0x{r.Addr:X8}", r.Data.Length, () => _uds.Download(r.Addr, r.Data, n => Step("Delta", baseDone + n, (int)total)));
             done += r.Data.Length;
         }
     }
@@ -392,18 +392,18 @@ public sealed class Flasher
     public void Reset()
     {
         Say(Lang.L("Wysyłanie resetu ECU", "Sending ECU reset"));
-        cf.EcuReset();
-        if (cf.BusQuiet)
+        _uds.EcuReset();
+        if (_uds.BusQuiet)
         {
-            var deadline = cf.Clock() + WakeDelayMs;
+            var deadline = _uds.Clock() + WakeDelayMs;
             // Keeps idle-pinging every 50 ms until WakeDelayMs has passed on the UDS clock.
-            while (cf.Clock() < deadline) { cf.QuietTick(false); Thread.Sleep(50); }   // strictly idle pinging to the deadline
+            while (_uds.Clock() < deadline) { _uds.QuietTick(false); Thread.Sleep(50); }   // strictly idle pinging to the deadline
         }
         // Called whether or not the bus was quiet.
         FinishQuiet();
     }
     /// <summary>End of the quiet phase.</summary>
-    public void FinishQuiet() => cf.EndQuiet();
+    public void FinishQuiet() => _uds.EndQuiet();
 
     /// <summary>
     /// DIAGNOSTIC dump: reads [addr..addr+len] either by ReadMemoryByAddress in 256-byte chunks or by upload.
@@ -421,7 +421,7 @@ public sealed class Flasher
             {
                 Cancel.ThrowIfCancellationRequested();
                 uint l = Math.Min(0x100, len - o);
-                cf.ReadMemoryByAddress(addr + o, l).AsSpan(0, (int)l).CopyTo(data.AsSpan((int)o));
+                _uds.ReadMemoryByAddress(addr + o, l).AsSpan(0, (int)l).CopyTo(data.AsSpan((int)o));
                 Step(Lang.L("Zrzut", "Dump"), (int)(o + l), (int)len);
             }
             return data;
@@ -429,7 +429,7 @@ public sealed class Flasher
         byte[] dumped = Array.Empty<byte>();
         // Cancellation is checked inside the progress callback, so a long upload can stop
         // mid-transfer.
-        Timed(Lang.L("zrzut", "dump"), (int)len, () => dumped = cf.Upload(addr, len, n => { Cancel.ThrowIfCancellationRequested(); Step(Lang.L("Zrzut", "Dump"), n, (int)len); }));
+        Timed(Lang.L("zrzut", "dump"), (int)len, () => dumped = _uds.Upload(addr, len, n => { Cancel.ThrowIfCancellationRequested(); Step(Lang.L("Zrzut", "Dump"), n, (int)len); }));
         return dumped;
     }
 
