@@ -67,8 +67,8 @@ public sealed class Flasher
     /// </summary>
     public static readonly (uint Start, uint Length, string Name)[] Areas =
     {
-        (0x00005000, 0x000FB000, "main"),
-        (0x30000000, 0x00200000, "ext flash"),
+        (Firmware.MainBase, Firmware.MainSize, "main"),
+        (Firmware.ExtBase, Firmware.ExtSize, "ext flash"),
     };
     /// <summary>
     /// ulong keeps start+len from wrapping. A range straddling both areas, or lying in neither,
@@ -331,7 +331,7 @@ public sealed class Flasher
     /// <summary>Full image of the target area: all blocks must lie in that area, then written like WriteVbf.</summary>
     public void WriteFull(FlashTarget target, VbfImage img)
     {
-        uint areaBase = target == FlashTarget.Main ? 0x5000u : 0x3000_0000u;
+        uint areaBase = target == FlashTarget.Main ? Firmware.MainBase : Firmware.ExtBase;
         // Each block's containing area must start at the target's base, so blocks in the other
         // area or outside both are refused.
         if (img.Regions.Any(r => AreaOf(r.Addr, (uint)r.Data.Length) is not { Start: var s } || s != areaBase))
@@ -357,17 +357,16 @@ public sealed class Flasher
     {
         var full = BuildFullImage(target, img);
         // current must be a dump of the whole target area, taken from the area base.
-        if (current.Length != full.Length || currentBase != (target == FlashTarget.Main ? 0x5000 : 0x3000_0000u))
+        if (current.Length != full.Length || currentBase != (target == FlashTarget.Main ? Firmware.MainBase : Firmware.ExtBase))
             throw new UdsException(Lang.L("Delta: rozmiar/baza bieżącego obrazu nie pasuje do obszaru docelowego", "Delta: size/base of the current image does not match the target area"));
         var pages = ChangedPages(current, full);
         // Identical content means nothing is erased or written.
         if (pages.Count == 0) { Say(Lang.L("Delta: brak zmian", "Delta: no changes")); return; }
-        uint areaBase = currentBase;
         // Changed pages are widened to whole PBL sectors and merged, and their data is cut from
         // the full image. Every erased sector is therefore rewritten completely, including its
         // unchanged pages.
-        var ranges = FlashSectors.Merge(pages.SelectMany(p => FlashSectors.Covering(areaBase + (uint)p, PageSize)))
-                                 .Select(x => new FlashRegion(x.Start, full[(int)(x.Start - areaBase)..(int)(x.End - areaBase)]))
+        var ranges = FlashSectors.Merge(pages.SelectMany(p => FlashSectors.Covering(currentBase + (uint)p, PageSize)))
+                                 .Select(x => new FlashRegion(x.Start, full[(int)(x.Start - currentBase)..(int)(x.End - currentBase)]))
                                  .ToList();
         uint total = (uint)ranges.Sum(r => r.Data.Length);
         Say(Lang.L($"Delta: zmienione strony: {pages.Count} -> regiony sektorów PBL: {ranges.Count}, {total} B", $"Delta: changed pages: {pages.Count} -> PBL sector regions: {ranges.Count}, {total} B"));
@@ -378,7 +377,7 @@ public sealed class Flasher
             Say(Lang.L($"Kasowanie 0x{r.Addr:X8}+0x{r.Data.Length:X}", $"Erasing 0x{r.Addr:X8}+0x{r.Data.Length:X}"));
             Erase(r.Addr, (uint)r.Data.Length);
             int baseDone = done;
-            Timed($"region 0x{r.Addr:X8}", r.Data.Length, () => _uds.Download(r.Addr, r.Data, n => Step("Delta", baseDone + n, (int)total)));
+            Timed($"region 0x{r.Addr:X8}", r.Data.Length, () => _uds.Download(r.Addr, r.Data, n => Step("Delta", baseDone + n, total)));
             done += r.Data.Length;
         }
     }
@@ -422,14 +421,14 @@ public sealed class Flasher
                 Cancel.ThrowIfCancellationRequested();
                 uint l = Math.Min(0x100, len - o);
                 _uds.ReadMemoryByAddress(addr + o, l).AsSpan(0, (int)l).CopyTo(data.AsSpan((int)o));
-                Step(Lang.L("Zrzut", "Dump"), (int)(o + l), (int)len);
+                Step(Lang.L("Zrzut", "Dump"), o + l, len);
             }
             return data;
         }
         byte[] dumped = Array.Empty<byte>();
         // Cancellation is checked inside the progress callback, so a long upload can stop
         // mid-transfer.
-        Timed(Lang.L("zrzut", "dump"), (int)len, () => dumped = _uds.Upload(addr, len, n => { Cancel.ThrowIfCancellationRequested(); Step(Lang.L("Zrzut", "Dump"), n, (int)len); }));
+        Timed(Lang.L("zrzut", "dump"), (int)len, () => dumped = _uds.Upload(addr, len, n => { Cancel.ThrowIfCancellationRequested(); Step(Lang.L("Zrzut", "Dump"), n, len); }));
         return dumped;
     }
 
@@ -447,8 +446,8 @@ public sealed class Flasher
     public const uint PageSize = 4096;
     private static byte[] BuildFullImage(FlashTarget target, VbfImage img)
     {
-        uint start = target == FlashTarget.Main ? 0x5000u : 0x3000_0000u;
-        int size = target == FlashTarget.Main ? 0xFB000 : 0x0020_0000;
+        uint start = target == FlashTarget.Main ? Firmware.MainBase : Firmware.ExtBase;
+        int size = target == FlashTarget.Main ? Firmware.MainSize : Firmware.ExtSize;
         var buf = new byte[size];
         // Bytes not covered by any block stay erased (0xFF), as a plain VBF write leaves them. A
         // page counts as changed wherever the current flash differs from it.
