@@ -38,7 +38,7 @@ public static class EepromMap
     /// <summary>Fields not present in the JSON.</summary>
     public static readonly EeField[] Extra =
     [
-        new(151, 1, "flag", "Ustawienia",
+        new(0x097, 1, "flag", "Ustawienia",
             Lang.L("Tarcza prędkościomierza", "Speedometer dial"),
             Lang.L("EEPROM 0x097 bit 0 (RAM 0x400000BB). Zmienia tylko jednostkę wyświetlania, nie wartość przebiegu. Działa po zimnym starcie (IpcFlash robi reset po zapisie). Jednostki komputera pokładowego to osobne ustawienie (0x150).", "EEPROM 0x097 bit 0 (RAM 0x400000BB). Changes only the display unit, not the odometer value. Takes effect after a cold start (IpcFlash resets the cluster after writing). Trip computer units are a separate setting (0x150)."),
             Array.Empty<int>(), new Dictionary<int, string>())

@@ -43,10 +43,10 @@ public sealed class ElmCanBus : ICanBus
         string warm = ""; for (int t = 0; t < 3 && warm.Length == 0; t++) warm = At("AT WS");
         At("AT E0"); At("AT L0"); At("AT S1"); At("AT H1");
         AdapterId = At("AT I");
-        if (!Looks(AdapterId) && !Looks(warm))
+        if (!LooksLikeAdapter(AdapterId) && !LooksLikeAdapter(warm))
             throw new UdsException(Lang.L($"Brak adaptera ELM327/STN (AT I = '{AdapterId}', baner = '{warm}')",
                 $"No ELM327/STN adapter (AT I = '{AdapterId}', banner = '{warm}')"));
-        if (!Looks(AdapterId)) AdapterId = warm;
+        if (!LooksLikeAdapter(AdapterId)) AdapterId = warm;
         At("STP53"); At("AT CAF0"); At("AT AL"); At("AT ST 20");
         // The warm start cleared the adapter's filter, so the cached id is reset and AT CRA is sent.
         _rxId = 0xFFFFFFFF;
@@ -55,7 +55,7 @@ public sealed class ElmCanBus : ICanBus
         _header = 0xFFFFFFFF;
     }
 
-    private static bool Looks(string s) =>
+    private static bool LooksLikeAdapter(string s) =>
         s.Contains("ELM327", StringComparison.OrdinalIgnoreCase)
         || s.Contains("STN", StringComparison.OrdinalIgnoreCase)
         || s.Contains("OBD", StringComparison.OrdinalIgnoreCase);
