@@ -204,12 +204,12 @@ public sealed class ElmUds : IUdsChannel, IDisposable
             // Up to 40 bytes fit on one STPX line; longer requests send the length first and the
             // data after the DATA prompt.
             if (request.Length <= 40)
-                reply = _link.Command($"STPX h:{0x720:X3}, t:{t}{rpart}, d:{hex}", t + 1000);
+                reply = _link.Command($"STPX h:720, t:{t}{rpart}, d:{hex}", t + 1000);
             else
             {
                 // dłuższe żądanie: najpierw STPX z długością, po zgłoszeniu DATA same dane
                 _link.Purge();
-                _link.Write($"STPX h:{0x720:X3}, t:{t}{rpart}, l:{request.Length}\r");
+                _link.Write($"STPX h:720, t:{t}{rpart}, l:{request.Length}\r");
                 string k = _link.ReadUntil("DATA", 500, report: true);
                 if (!k.Contains("DATA")) throw new UdsException(Lang.L($"STPX: adapter nie poprosił o dane ({k.Trim()})",
                     $"STPX: adapter did not ask for the data ({k.Trim()})"));
