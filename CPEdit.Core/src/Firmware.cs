@@ -108,7 +108,7 @@ public sealed class Firmware
             int lastX = (ext[off + 4] << 8) | ext[off + 5];
             bool z1 = (ext[off + 6] << 8 | ext[off + 7]) == 0;
             if (!z1 || w == 0 || h == 0 || w > Firmware.ScreenW || h > Firmware.ScreenH || lastX != w) continue;
-            var addr = 0x30000000u + (uint)off;
+            var addr = ExtBase + (uint)off;
             uint pix = Ext.U32(addr + 8), hdr = Ext.U32(addr + 12);
             if (!Ext.Contains(hdr, 12) || pix != hdr + 12) continue; // dane pikseli zaraz za 12-bajtowym nagłówkiem
             var img = new ImageEntry(Ext, addr);
@@ -116,7 +116,7 @@ public sealed class Firmware
         }
         // RefsFromMain is how often the image's Desc occurs among Main's words in the external
         // range, or 0.
-        var hist = Main.WordHistogram(0x30000000u, 0x30000000u + (uint)Ext.Data.Length);
+        var hist = Main.WordHistogram(ExtBase, ExtBase + (uint)Ext.Data.Length);
         foreach (var img in Images)
             img.RefsFromMain = hist.TryGetValue(img.Desc, out var n) ? n : 0;
     }

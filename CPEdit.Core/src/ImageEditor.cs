@@ -76,7 +76,7 @@ public sealed class ImageEditor
             Capacity = img.Capacity, FreeBefore = Ext.FreeBytes, FreeAfter = Ext.FreeBytes };
 
         if (w < 1 || h < 1) p.Errors.Add("Pusty obraz.");
-        if (w > 400 || h > 240) p.Errors.Add($"Obraz {w}×{h} jest większy niż ekran 400×240.");
+        if (w > Firmware.ScreenW || h > Firmware.ScreenH) p.Errors.Add($"Obraz {w}×{h} jest większy niż ekran 400×240.");
         if (indices.Length != w * h) p.Errors.Add("Liczba pikseli nie zgadza się z wymiarami.");
         // Sanity check of the encoder: decode back and compare.
         byte[]? chk = Rle.Decode(rle, w * h, out int consumed);
@@ -121,7 +121,7 @@ public sealed class ImageEditor
 
         uint start = Ext.FreeStart;
         // Header and stream are contiguous: a 500-byte stream needs 12 + 504 = 516 bytes.
-        int needed = 12 + PaddedLength(rle.Length);
+        int needed = ImageEntry.HeaderSize + PaddedLength(rle.Length);
         p.NeededBytes = needed;
         if ((ulong)start + (uint)needed > Ext.AllocLimit)
         {
@@ -131,7 +131,7 @@ public sealed class ImageEditor
         }
 
         p.Placement = Placement.Append;
-        p.TargetHeader = start; p.TargetData = start + 12;
+        p.TargetHeader = start; p.TargetData = start + ImageEntry.HeaderSize;
         p.FreeAfter = (uint)Math.Max(0, (long)Ext.AllocLimit - (long)AlignUp16(start + (uint)needed + 16));
         p.Warnings.Add($"Nowe dane ({rle.Length} B) nie mieszczą się w obecnym miejscu ({img.Capacity} B) – " +
                        $"zostaną dopisane w wolnym obszarze pod 0x{start:X8}, a wskaźniki w deskryptorze przepięte. Stare dane zostają nietknięte.");

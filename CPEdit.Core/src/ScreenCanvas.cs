@@ -25,7 +25,7 @@ public sealed class ScreenRecord
     public bool PreFl { get; init; }
     public byte HeaderFlags { get; init; }
 
-    public string Where => Address < 0x3000_0000 ? "główny" : "zewn.";
+    public string Where => Address < Firmware.ExtBase ? "główny" : "zewn.";
     public string? TitleText { get; set; }
     /// <summary>
     /// An explicit TitleText wins. Otherwise up to three non-blank texts are joined.
