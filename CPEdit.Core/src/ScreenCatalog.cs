@@ -60,13 +60,13 @@ public sealed class ScreenCatalog
     // ---------- rekordy ekranów ----------
     private void FindRecords()
     {
-        var fw = Fw.Main;
+        var main = Fw.Main;
         var seen = new HashSet<uint>();
         // Every aligned word of Main is tried as a record pointer. seen keeps one entry per
         // address.
-        for (int off = 0; off + 4 <= fw.Data.Length; off += 4)
+        for (int off = 0; off + 4 <= main.Data.Length; off += 4)
         {
-            uint candidate = fw.U32(fw.Base + (uint)off);
+            uint candidate = main.U32(main.Base + (uint)off);
             if (seen.Contains(candidate)) continue;
             var r = TryRecord(candidate);
             if (r != null) { seen.Add(candidate); Screens.Add(r); }
@@ -123,7 +123,7 @@ public sealed class ScreenCatalog
         uint data = fb.U32(a + 8), pal = fb.U32(a + 12);
         // The size must fit the 400×240 screen, and the field at +4 must equal the width. Pixel
         // data must start 12 bytes after the palette header.
-        return color == 0 && w > 0 && w <= 400 && h > 0 && h <= 240 && bpp == w && data == pal + 12 && (Fw.Main.Contains(pal, 12) || Fw.Ext.Contains(pal, 12));
+        return color == 0 && w > 0 && w <= Firmware.ScreenW && h > 0 && h <= Firmware.ScreenH && bpp == w && data == pal + 12 && (Fw.Main.Contains(pal, 12) || Fw.Ext.Contains(pal, 12));
     }
 
     /// <summary>
@@ -159,7 +159,7 @@ public sealed class ScreenCatalog
                 uint d = m.U32(ta + (uint)(4 * o.Arg));
                 if (!IsDescriptor(d)) continue;
                 var f = Fw.Main.Contains(d, 4) ? Fw.Main : Fw.Ext;
-                if (o.X + f.U16(d) <= 400 && o.Y + f.U16(d + 2) <= 240) hits++;
+                if (o.X + f.U16(d) <= Firmware.ScreenW && o.Y + f.U16(d + 2) <= Firmware.ScreenH) hits++;
             }
             if (hits > bestScore) { bestScore = hits; ImageTable = ta; }
         }
@@ -177,7 +177,7 @@ public sealed class ScreenCatalog
         // nulls are filtered out, so FontA can come from -8.
         if (ImageTable < Fw.Main.Base + 12) return;
         var pair = new[] { ImageTable - 12, ImageTable - 8 }
-            .Select(a => EmWinFont.TryRead(Fw.Main, Fw.Main.U32((uint)a))).OfType<EmWinFont>().ToList();
+            .Select(a => EmWinFont.TryRead(Fw.Main, Fw.Main.U32(a))).OfType<EmWinFont>().ToList();
         FontA = pair.ElementAtOrDefault(0); FontB = pair.ElementAtOrDefault(1);
     }
 
@@ -212,7 +212,7 @@ public sealed class ScreenCatalog
         extra?.Invoke(cv);
         // The canvas is always 400×240. Layers draw in order, so later layers overdraw earlier
         // ones, and extra draws last.
-        return (new RgbaImage(400, 240, cv.Rgba), cv.Elements);
+        return (new RgbaImage(Firmware.ScreenW, Firmware.ScreenH, cv.Rgba), cv.Elements);
     }
 
     public (RgbaImage Img, List<ScreenElement> Els) Render(ScreenRecord r, Palette pal) => Render(new[] { r }, pal);
