@@ -26,7 +26,7 @@ public static class DeltaVbf
         // Both images must share base address and length, so one index addresses the same flash
         // byte in each.
         Check(oldB, newB);
-        var out_ = new List<Change>();
+        var result = new List<Change>();
         int n = newB.Data.Length, i = 0;
         while (i < n)
         {
@@ -45,9 +45,9 @@ public static class DeltaVbf
             // change. They are rescanned and skipped by the equality test.
             i = lastDiff + 1;
             // Start is an absolute flash address: base plus offset.
-            out_.Add(new Change(newB.Base + (uint)start, oldB.Data[start..i], newB.Data[start..i]));
+            result.Add(new Change(newB.Base + (uint)start, oldB.Data[start..i], newB.Data[start..i]));
         }
-        return out_;
+        return result;
     }
 
     /// <summary>Budowa i ZŁOŻENIE VBF-a z delty: bloki = sektory PBL dotknięte zmianami (scalone),
@@ -81,7 +81,7 @@ public static class DeltaVbf
             merged.RemoveAt(best + 1);
         }
         // Bloki piszemy w całych scalonych regionach, także tam, gdzie sektory są zerowe.
-        var blocks = merged.Select(r => (r.Start, (byte[])newB.Data[newB.Off(r.Start)..(newB.Off(r.Start) + (int)r.Length)].Clone())).ToList();
+        var blocks = merged.Select(r => (r.Start, newB.Data[newB.Off(r.Start)..(newB.Off(r.Start) + (int)r.Length)])).ToList();
         // Header text is taken only from a VBF-loaded image; a raw dump has none and is rejected
         // here.
         string header = newB.Vbf?.HeaderText ?? throw new InvalidDataException("Nowy obraz musi być VBF (potrzebny nagłówek).");

@@ -96,7 +96,7 @@ public sealed class ImageEntry
             uint e2 = e + 4 & ~3u;
             // e + 4 is rounded down to 4, so an end at 0x1000 needs 4 zero bytes up to 0x1004 and
             // an end at 0x1001 needs 3. Contains keeps the read inside the block.
-            if (_ext.Contains(e2 - 1) && _ext.Span(e, (int)(e2 - e)).ContainsAnyExcept((byte)0)==false) return e2;
+            if (_ext.Contains(e2 - 1) && !_ext.Span(e, (int)(e2 - e)).ContainsAnyExcept((byte)0)) return e2;
             return e;
         }
     }
