@@ -176,8 +176,8 @@ public sealed partial class VbfFile
         var curErase = erM.Success ? RegionRegex().Matches(erM.Value).Select(m => new VbfRegion(Hex(m.Groups[1].Value), Hex(m.Groups[2].Value))).ToList() : null;
         if (curErase is null || !curErase.SequenceEqual(erase))
         {
-            string body2 = string.Join("," + nl, erase.Select(r => $"        {{ 0x{r.Start:X8}, 0x{r.Length:X8} }}"));
-            string block = $"erase = {{ {nl}{body2}{nl}       }};";
+            string entries = string.Join("," + nl, erase.Select(r => $"        {{ 0x{r.Start:X8}, 0x{r.Length:X8} }}"));
+            string block = $"erase = {{ {nl}{entries}{nl}       }};";
             if (!erM.Success)
                 h = InsertBeforeChecksum(h, $"       {block} {nl}{nl}", nl);
             else
