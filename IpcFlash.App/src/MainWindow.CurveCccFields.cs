@@ -52,7 +52,7 @@ public partial class MainWindow : Window
     }
 
     // Entry table: count selector, column headings and one row per entry.
-    private Control BuildCccEntriesSection()
+    private Control BuildCccListField()
     {
         var section = new StackPanel
         {

@@ -15,7 +15,7 @@ public partial class MainWindow : Window
     /// Builds a choice field with a header, a radio-button row and a drop-down, both fed from
     /// Options; the UseRadio and UseCombo bindings decide which of them shows.
     /// </summary>
-    private Control CreateEnumField()
+    private Control BuildEnumField()
     {
         var panel = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
 
@@ -66,10 +66,10 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Builds a flag field with a header, the list of active flags and a "byte = bits   hex"
+    /// Builds a bits field with a header, the list of active flags and a "byte = bits   hex"
     /// summary line.
     /// </summary>
-    private Control CreateFlagsField()
+    private Control BuildBitsField()
     {
         var panel = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
 

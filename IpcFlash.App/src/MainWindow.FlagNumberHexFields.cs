@@ -13,7 +13,7 @@ public partial class MainWindow : Window
     /// No binding here names a source, so each resolves against the DataContext that the returned
     /// panel inherits. That object must offer Group, OnLabel, OffLabel, IsOn, IsOff and BitText.
     /// </summary>
-    private Control BuildChoiceField()
+    private Control BuildFlagField()
     {
         var root = new StackPanel { Margin = new Thickness(0, 6, 0, 6) };
 

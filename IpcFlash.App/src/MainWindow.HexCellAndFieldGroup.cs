@@ -23,7 +23,7 @@ namespace IpcFlash.App;
 public partial class MainWindow : Window
 {
     /// <summary>Value cell: marked when changed or highlighted, with a tooltip.</summary>
-    static Control BuildCell()
+    static Control BuildHexCell()
     {
         var text = new TextBlock();
         text.Classes.Add("mono");
@@ -52,12 +52,12 @@ public partial class MainWindow : Window
         fields.Bind(ItemsControl.ItemsSourceProperty, new Binding("Fields"));
         // Templates are matched by the field's view-model type. A field of any other type gets
         // none of these editors.
-        fields.DataTemplates.Add(new FuncDataTemplate<FlagFieldVm>((_, _) => BuildChoiceField()));
+        fields.DataTemplates.Add(new FuncDataTemplate<FlagFieldVm>((_, _) => BuildFlagField()));
         fields.DataTemplates.Add(new FuncDataTemplate<NumberFieldVm>((_, _) => BuildNumberField()));
-        fields.DataTemplates.Add(new FuncDataTemplate<EnumFieldVm>((_, _) => CreateEnumField()));
-        fields.DataTemplates.Add(new FuncDataTemplate<BitsFieldVm>((_, _) => CreateFlagsField()));
+        fields.DataTemplates.Add(new FuncDataTemplate<EnumFieldVm>((_, _) => BuildEnumField()));
+        fields.DataTemplates.Add(new FuncDataTemplate<BitsFieldVm>((_, _) => BuildBitsField()));
         fields.DataTemplates.Add(new FuncDataTemplate<CurveFieldVm>((_, _) => BuildCurveField()));
-        fields.DataTemplates.Add(new FuncDataTemplate<CccListFieldVm>((_, _) => BuildCccEntriesSection()));
+        fields.DataTemplates.Add(new FuncDataTemplate<CccListFieldVm>((_, _) => BuildCccListField()));
         fields.DataTemplates.Add(new FuncDataTemplate<HexFieldVm>((_, _) => BuildHexField()));
 
         var group = new Expander

@@ -106,7 +106,7 @@ public partial class MainWindow : Window
         // ItemsControl stacks items vertically by default, and the cells of one row must run
         // across.
         cells.ItemsPanel = new FuncTemplate<Panel?>(BuildHexCellsPanel);
-        cells.ItemTemplate = new FuncDataTemplate<HexCell>((_, _) => BuildCell());
+        cells.ItemTemplate = new FuncDataTemplate<HexCell>((_, _) => BuildHexCell());
 
         return row;
     }
