@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using CPEdit.Core;
 using IpcFlash.Core;
 
 namespace IpcFlash.App;
@@ -567,7 +568,7 @@ public partial class MainViewModel : ObservableObject
         var er = Flasher.PlanErase(img);
         // This is a full main when the erase plan is the single area 0x5000 + 1028096, i.e.
         // everything up to 0xFFFFF.
-        return er.Count == 1 && er[0].Start == 0x5000 && er[0].Length == 1028096;
+        return er.Count == 1 && er[0].Start == Firmware.MainBase && er[0].Length == Firmware.MainSize;
     }
 
     private async Task<bool> ConfirmImage(VbfImage img, string name, bool isMain)
@@ -610,9 +611,9 @@ public partial class MainViewModel : ObservableObject
             if (ext) extImg = VbfImage.Load(FlashPath!);
             // 0x3000_0000 splits the address space: main blocks must lie below it and external
             // flash blocks at or above it.
-            if (mainImg != null && mainImg.Regions.Any(r => r.Addr >= 0x3000_0000))
+            if (mainImg != null && mainImg.Regions.Any(r => r.Addr >= Firmware.ExtBase))
                 throw new InvalidOperationException(Lang.L("VBF main ma bloki w obszarze flasha zewnętrznego", "Main VBF has blocks in the external flash area"));
-            if (extImg != null && extImg.Regions.Any(r => r.Addr < 0x3000_0000))
+            if (extImg != null && extImg.Regions.Any(r => r.Addr < Firmware.ExtBase))
                 throw new InvalidOperationException(Lang.L("VBF flasha ma bloki poza obszarem flasha zewnętrznego", "Flash VBF has blocks outside the external flash area"));
         }
         catch (Exception e) { Status = e.Message; return; }
@@ -625,7 +626,7 @@ public partial class MainViewModel : ObservableObject
         // (0xFB000) bytes, so it spans 0x5000..0xFFFFF, the same range LoadFullMain builds. Rescue
         // mode always turns delta off.
         bool delta = mainImg != null && DeltaMode && !rescue &&
-                     mainImg.Regions.Count == 1 && mainImg.Regions[0].Addr == 0x5000 && mainImg.Regions[0].Data.Length == 1028096;
+                     mainImg.Regions.Count == 1 && mainImg.Regions[0].Addr == Firmware.MainBase && mainImg.Regions[0].Data.Length == Firmware.MainSize;
         byte[]? baseline = null;
         if (delta)
         {
@@ -663,7 +664,7 @@ public partial class MainViewModel : ObservableObject
             _flasher!.EnterProgramming(sbl, rescue);
             if (delta)
             {
-                _flasher.WriteDelta(FlashTarget.Main, mainImg!, baseline!, 0x5000);
+                _flasher.WriteDelta(FlashTarget.Main, mainImg!, baseline!, Firmware.MainBase);
                 // This verifies only the delta-written image. Plain images go through WriteAll
                 // with the Verify flag that Run copied onto the flasher.
                 if (Verify) _flasher.VerifyBlocks(mainImg!);
@@ -674,13 +675,13 @@ public partial class MainViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private Task DumpMain() => Dump("main", 0x5000, 1028096, "main-dump_00005000.bin");
+    private Task DumpMain() => Dump("main", Firmware.MainBase, Firmware.MainSize, "main-dump_00005000.bin");
 
     /// <summary>
     /// 0x200000 bytes is 2 MiB read from 0x30000000.
     /// </summary>
     [RelayCommand]
-    private Task DumpFlash() => Dump(Lang.L("flasha zewnętrznego", "external flash"), 0x30000000, 0x200000, "flash-dump_30000000.bin");
+    private Task DumpFlash() => Dump(Lang.L("flasha zewnętrznego", "external flash"), Firmware.ExtBase, Firmware.ExtSize, "flash-dump_30000000.bin");
 
     private async Task Dump(string what, uint addr, int size, string suggested)
     {
@@ -716,7 +717,7 @@ public partial class MainViewModel : ObservableObject
         {
             _flasher!.EnterProgramming(RequireSbl(), false);
             // 0x800 = 2048 bytes starting at 0x6000_0000, the same size as a 2 KB EEPROM file.
-            data = _flasher.DumpMemory(0x6000_0000, 0x800);
+            data = _flasher.DumpMemory(EepromMap.PblWindow, EepromMap.Size);
             _flasher.Reset();
         }, false);
         // Data stays null when Run refused, was declined or failed, so the editor keeps its
@@ -773,10 +774,10 @@ public partial class MainViewModel : ObservableObject
             _flasher!.EnterProgramming(RequireSbl(), false);
             foreach (var (off, data) in runs)
             {
-                _uds!.Download(0x6000_0000u + (uint)off, data);
+                _uds!.Download(EepromMap.PblWindow + (uint)off, data);
                 // Each run is read back right after download. A mismatch throws, stops the
                 // remaining runs and skips Reset.
-                if (!_flasher.DumpMemory(0x6000_0000u + (uint)off, (uint)data.Length).AsSpan().SequenceEqual(data))
+                if (!_flasher.DumpMemory(EepromMap.PblWindow + (uint)off, (uint)data.Length).AsSpan().SequenceEqual(data))
                     throw new UdsException(Lang.L($"EEPROM 0x{off:X3}: odczyt kontrolny różni się od zapisanych danych", $"EEPROM 0x{off:X3}: read-back differs from the written data"));
                 Append(Lang.L($"EEPROM 0x{off:X3}..0x{off + data.Length - 1:X3} zapisany, odczyt kontrolny OK", $"EEPROM 0x{off:X3}..0x{off + data.Length - 1:X3} written, read-back OK"));
             }
@@ -790,12 +791,12 @@ public partial class MainViewModel : ObservableObject
     {
         // 0x100000 - 0x5000 = 0xFB000 (1028096) bytes, and index 0 is address 0x5000. Bytes not
         // covered stay erased (0xFF).
-        var full = new byte[0x100000 - 0x5000];
+        var full = new byte[Firmware.MainSize];
         Array.Fill(full, (byte)0xFF);
         if (path.EndsWith(".vbf", StringComparison.OrdinalIgnoreCase))
         {
             foreach (var r in VbfImage.Load(path).Regions)
-                Array.Copy(r.Data, 0, full, (int)r.Addr - 0x5000, r.Data.Length);
+                Array.Copy(r.Data, 0, full, (int)(r.Addr - Firmware.MainBase), r.Data.Length);
         }
         else
         {
