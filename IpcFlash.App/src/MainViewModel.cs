@@ -141,15 +141,15 @@ public partial class MainViewModel : ObservableObject
         var repo = FindRepo();
         if (repo != null)
         {
-            static string di(string rel, string repo)
+            static string InRepo(string rel, string repo)
             {
                 var p = Path.Combine(repo, rel.Replace('/', Path.DirectorySeparatorChar));
                 return File.Exists(p) ? p : "";
             }
-            SblPath = di("7M2T-14C025-AA.vbf", repo) is { Length: > 0 } a ? a : (di("OwnTools/Flash/IPCupdate-v1.4.0/IPCupdate-v1.4.0/Firmwares/7M2T-14C025-AA.vbf", repo) is { Length: > 0 } b ? b : null);
-            MainPath = di("1412-vFL/1412-vFL-main.vbf", repo) is { Length: > 0 } m ? m : null;
-            FlashPath = di("1412-vFL/1412-vFL-flash.vbf", repo) is { Length: > 0 } f ? f : null;
-            BaselinePath = di("1412-vFL/history/1412-vFL-main_5BC1D72B.vbf", repo) is { Length: > 0 } bl ? bl : null;
+            SblPath = InRepo("7M2T-14C025-AA.vbf", repo) is { Length: > 0 } a ? a : (InRepo("OwnTools/Flash/IPCupdate-v1.4.0/IPCupdate-v1.4.0/Firmwares/7M2T-14C025-AA.vbf", repo) is { Length: > 0 } b ? b : null);
+            MainPath = InRepo("1412-vFL/1412-vFL-main.vbf", repo) is { Length: > 0 } m ? m : null;
+            FlashPath = InRepo("1412-vFL/1412-vFL-flash.vbf", repo) is { Length: > 0 } f ? f : null;
+            BaselinePath = InRepo("1412-vFL/history/1412-vFL-main_5BC1D72B.vbf", repo) is { Length: > 0 } bl ? bl : null;
             // Delta is off after auto-loading, so the VBF erase list is used by default.
             DeltaMode = false;  // tryb VBF ma swoją listę kasowania
         }
@@ -423,12 +423,12 @@ public partial class MainViewModel : ObservableObject
             try { Flasher.ValidatePlan(img, er); plan = "OK"; }
             catch (Exception e) { plan = Refused + e.Message; bad = true; }
             // The sum is in long so that many large areas cannot overflow int.
-            var eraser = er.Sum(e => (long)e.Length);
+            var eraseBytes = er.Sum(e => (long)e.Length);
             // The VBF lists no erase areas, so the plan was computed.
-            var explicit_ = img.Erase.Count == 0 ? Lang.L(" (wyliczone)", " (computed)") : "";
+            var computed = img.Erase.Count == 0 ? Lang.L(" (wyliczone)", " (computed)") : "";
             var crc = img.CrcOk ? "OK" : Lang.L("BŁĘDNE", "BAD");
-            return Lang.L($"{img.PartNumber} {img.PartType}: bloki: {img.Regions.Count}, {img.TotalBytes:N0} B; kasowanie – obszary: {er.Count}, {eraser:N0} B{explicit_}; CRC {crc}; plan: {plan}",
-                          $"{img.PartNumber} {img.PartType}: blocks: {img.Regions.Count}, {img.TotalBytes:N0} B; erase – areas: {er.Count}, {eraser:N0} B{explicit_}; CRC {crc}; plan: {plan}");
+            return Lang.L($"{img.PartNumber} {img.PartType}: bloki: {img.Regions.Count}, {img.TotalBytes:N0} B; kasowanie – obszary: {er.Count}, {eraseBytes:N0} B{computed}; CRC {crc}; plan: {plan}",
+                          $"{img.PartNumber} {img.PartType}: blocks: {img.Regions.Count}, {img.TotalBytes:N0} B; erase – areas: {er.Count}, {eraseBytes:N0} B{computed}; CRC {crc}; plan: {plan}");
         }
         catch (Exception e) { bad = true; return CannotRead + e.Message; }
     }
