@@ -47,13 +47,13 @@ public class ControlsTests
         var scope = new ScopePanel { DataEnds = [3] };
         var win = Host(scope, 400, 200);
         Assert.Equal(0, Count(win.CaptureRenderedFrame()!, 0x57, 0xB0, 0xF9));
-        scope.SampleCount = new ScopeSamples(Enumerable.Range(0, 5).Select(t => new ScopeSample(t, [1000f * t])));
+        scope.Samples = new ScopeSamples(Enumerable.Range(0, 5).Select(t => new ScopeSample(t, [1000f * t])));
         Dispatcher.UIThread.RunJobs();
         Assert.True(Count(win.CaptureRenderedFrame()!, 0x57, 0xB0, 0xF9) > 100);
         // A fifth channel takes its colour from the start of the palette again.
         scope.HiddenIndices = [0];
         scope.DataEnds = [3, 3, 3, 3, 3];
-        scope.SampleCount = new ScopeSamples(Enumerable.Range(0, 5).Select(t => new ScopeSample(t, [0, 0, 0, 0, 10f * t])));
+        scope.Samples = new ScopeSamples(Enumerable.Range(0, 5).Select(t => new ScopeSample(t, [0, 0, 0, 0, 10f * t])));
         Dispatcher.UIThread.RunJobs();
         Assert.True(Count(win.CaptureRenderedFrame()!, 0x57, 0xB0, 0xF9) > 100);
     }

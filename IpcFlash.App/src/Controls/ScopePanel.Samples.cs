@@ -23,9 +23,9 @@ public sealed class ScopeSamples : List<ScopeSample>
 
 public sealed partial class ScopePanel
 {
-    public static readonly StyledProperty<ScopeSamples> SampleCountProperty =
-        AvaloniaProperty.Register<ScopePanel, ScopeSamples>(nameof(SampleCount), new ScopeSamples());
+    public static readonly StyledProperty<ScopeSamples> SamplesProperty =
+        AvaloniaProperty.Register<ScopePanel, ScopeSamples>(nameof(Samples), new ScopeSamples());
 
     /// <summary>The samples plotted; set a new collection to redraw.</summary>
-    public ScopeSamples SampleCount { get => GetValue(SampleCountProperty); set => SetValue(SampleCountProperty, value); }
+    public ScopeSamples Samples { get => GetValue(SamplesProperty); set => SetValue(SamplesProperty, value); }
 }

@@ -34,7 +34,7 @@ public sealed partial class ScopePanel : Control
     static ScopePanel()
     {
         AffectsRender<ScopePanel>(YLimitsProperty, DataEndsProperty, HiddenIndicesProperty, CursorTimeProperty,
-            ShowCursorProperty, MarginLeftProperty, MarginBottomProperty, SampleCountProperty);
+            ShowCursorProperty, MarginLeftProperty, MarginBottomProperty, SamplesProperty);
     }
 
     /// <summary>[lastMaxY, lastAvgY, maxChannelY, maxTimeX] — Y-axis upper bounds.</summary>
@@ -88,51 +88,51 @@ public sealed partial class ScopePanel : Control
         double minutes = 60 * limits[3] * CursorTime / 3600;
 
         // data
-        for (int e = 0; e < Math.Min(DataEnds.Length, SampleCount.Count); e++)
+        for (int e = 0; e < Math.Min(DataEnds.Length, Samples.Count); e++)
         {
             if (HiddenIndices.Contains(e))
                 continue;
-            // limitKey picks which limits entry scales channels 0..3, based on SampleCount.Min and
+            // limitKey picks which limits entry scales channels 0..3, based on Samples.Min and
             // Max. Channels 4 and up use limits[2], and channel 0 uses limits[0] × 1000 instead.
-            double limitKey = SampleCount.Min < 4 ? SampleCount.Max < 4 ? SampleCount.Max : 1 : 2;
+            double limitKey = Samples.Min < 4 ? Samples.Max < 4 ? Samples.Max : 1 : 2;
             double limitValue = e < 4 ? limits[(int)limitKey] : limits[2];
             double lm = e == 0 ? limits[0] * 1000 : limitValue;
 
             int start = 0;
             // Counts the leading samples up to this channel's data end, which relies on samples
             // being in time order. A negative end leaves start at 0.
-            while (start < SampleCount.Count && DataEnds[e] >= 0 && SampleCount[start].Time <= DataEnds[e])
+            while (start < Samples.Count && DataEnds[e] >= 0 && Samples[start].Time <= DataEnds[e])
                 start++;
             // The channel is skipped when no sample falls within its data end.
-            if (start == 0 || SampleCount[0].Time > DataEnds[e] || DataEnds[e] < 0)
+            if (start == 0 || Samples[0].Time > DataEnds[e] || DataEnds[e] < 0)
                 continue;
             var pen = new Pen(new SolidColorBrush(Palette[e % Palette.Length]), 2.2)
             { LineJoin = PenLineJoin.Round, LineCap = PenLineCap.Round };
 
             for (int n = 0; n < start; n++)
             {
-                double ex = p + (Bounds.Width - p) * (SampleCount[n].Time / limits[3]);
+                double ex = p + (Bounds.Width - p) * (Samples[n].Time / limits[3]);
                 // x is Time as a fraction of limits[3]. Values clamp at lm so the trace never goes
                 // past the top.
-                double ey = Bounds.Height - pb - (Bounds.Height - pb) * (Math.Min((float)lm, SampleCount[n][e]) / lm);
+                double ey = Bounds.Height - pb - (Bounds.Height - pb) * (Math.Min((float)lm, Samples[n][e]) / lm);
                 // Each sample is joined to the plot origin as well as to the previous sample.
                 ctx.DrawLine(pen, new Point(p, Bounds.Height - pb), new Point(ex, ey));
                 if (start > 1 && n > 0)
-                    ctx.DrawLine(pen, new Point(ex, ey), new Point(p + (Bounds.Width - p) * (SampleCount[n - 1].Time
+                    ctx.DrawLine(pen, new Point(ex, ey), new Point(p + (Bounds.Width - p) * (Samples[n - 1].Time
                         / limits[3]),
                         Bounds.Height - pb - (Bounds.Height - pb) * (Math.Min((float)lm,
-                                SampleCount[n - 1][e]) / lm)));
+                                Samples[n - 1][e]) / lm)));
             }
 
             double px = p + (Bounds.Width - p) * (DataEnds[e] / limits[3]);
             // Labels the last drawn sample. F2 is used with trailing zeros and the point trimmed,
             // so with a '.' separator 3.50 reads "3.5" and 4.00 reads "4". x is held 64 px from
             // the right edge so the text stays inside.
-            ctx.DrawText(Text($"{SampleCount[start - 1][e]:F2}".TrimEnd('0').TrimEnd('.')
+            ctx.DrawText(Text($"{Samples[start - 1][e]:F2}".TrimEnd('0').TrimEnd('.')
                                   + (e == 0 ? " V" : " mV"),
                                   mutedText, 9), new Point(Math.Min(px, Bounds.Width - 64),
                                                            Bounds.Height - pb - (Bounds.Height - pb)
-                                                           * (Math.Min((float)lm, SampleCount[start - 1][e]) / lm)));
+                                                           * (Math.Min((float)lm, Samples[start - 1][e]) / lm)));
         }
 
         // cursor + time readout
