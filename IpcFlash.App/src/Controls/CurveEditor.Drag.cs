@@ -22,7 +22,7 @@ public sealed partial class CurveEditor
         if (_drag < 0) return;
         var p = e.GetPosition(this);
         double lo = _drag > 0 ? Points[_drag - 1].Temp : 0, hi = _drag < Points.Count - 1 ? Points[_drag + 1].Temp : XMax;
-        Points[_drag] = Points[_drag] with { Temp = Math.Clamp(Math.Round(ToT(p.X)), lo, hi), Ramp = (int)ToR(p.Y) };
+        Points[_drag] = Points[_drag] with { Temp = Math.Clamp(Math.Round(ToTemp(p.X)), lo, hi), Ramp = (int)ToRamp(p.Y) };
         MoveEdges();
         InvalidateVisual();
         e.Handled = true;

@@ -102,8 +102,8 @@ public sealed partial class CurveEditor : Control
     /// Inverse of PxX and PxY, clamped so points placed from the pointer stay within 0..XMax and
     /// 0..YMax.
     /// </summary>
-    double ToT(double px) => Math.Clamp((px - Panel.X) / Panel.Width, 0, 1) * XMax;
-    double ToR(double py) => Math.Clamp((1 - (py - Panel.Y) / Panel.Height), 0, 1) * YMax;
+    double ToTemp(double px) => Math.Clamp((px - Panel.X) / Panel.Width, 0, 1) * XMax;
+    double ToRamp(double py) => Math.Clamp((1 - (py - Panel.Y) / Panel.Height), 0, 1) * YMax;
 
     void OnPointerPressed(PointerPressedEventArgs e)
     {
@@ -128,7 +128,7 @@ public sealed partial class CurveEditor : Control
         {
             // Temperature rounds to whole degrees and ramp truncates. Sorting keeps points in
             // temperature order before the ends are pinned.
-            Points.Add(new CurvePoint(Math.Round(ToT(p.X)), (int)ToR(p.Y), 1.0));
+            Points.Add(new CurvePoint(Math.Round(ToTemp(p.X)), (int)ToRamp(p.Y), 1.0));
             Points.Sort((a, b) => a.Temp.CompareTo(b.Temp));
         }
         else
